@@ -514,7 +514,7 @@ namespace GardeTix
         /// </summary>
         /// <param name="obj"></param>
         /// <returns></returns>
-        public static Object ListArr(Object obj)
+        public static dynamic ListArr(Object obj)
         {
             // Only an exact string splits as CSV; other collections are joined into CSV, and
             // anything else gives null.

@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Xml;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Formatting = Newtonsoft.Json.Formatting;
 using static GardeTix.EvnovexPhp;
 
 namespace GardeTix {

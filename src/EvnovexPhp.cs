@@ -10,7 +10,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using MimeMapping;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
