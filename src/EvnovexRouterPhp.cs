@@ -11,7 +11,7 @@ namespace GardeTix
         static HttpClient _httpClient = null;
         public static HttpClient MkHttpClien(bool isMk = true)
         {
-            if (!isMk) _httpClient.Dispose();
+            if (!isMk) { _httpClient?.Dispose(); _httpClient = null; }
             if (_httpClient==null) _httpClient = new HttpClient();
             return _httpClient;
         }
@@ -30,8 +30,8 @@ namespace GardeTix
             string url = "";
             // A route that already starts with "http" is treated as absolute and gets no base url
             // prefix; otherwise the "url" setting is put in front of it.
-            if (!routeSubUrlPath.StartsWith("http")) url = EvnovexPhp.ConfigE4x.GetXml("url", false);
             string pro = EvnovexPhp.ConfigE4x.GetXml(routeSubUrlPath, false);
+            if (!pro.StartsWith("http")) url = EvnovexPhp.ConfigE4x.GetXml("url", false);
             PhpProUrl =url+ pro;
             return PhpProUrl;
         }

@@ -28,7 +28,7 @@ namespace GardeTix
             }
             EvnovexRouterPhp.evnovexIsEncode = true;
             string xret = EvnovexRouterPhp.JsonRouterPhp("WJWmysql_class.mysql_mxml",
-                new string[] { selectStr }, "ROUTER_KEY_PLACEHOLDER", "http://203.0.113.10/bankMain/PHP/Router.php", "xml" );
+                new string[] { selectStr }, "ROUTER_KEY_PLACEHOLDER", null, "xml" );
             EvnovexE4xMxml e4x = new EvnovexE4xMxml(xret);
             return e4x;
         }
@@ -120,7 +120,7 @@ namespace GardeTix
             if (tsql.ToLower().StartsWith("text"))
                 return 200;
             if( tsql.ToLower().StartsWith("char") ||
-                tsql.ToLower().StartsWith("vchar") )
+                tsql.ToLower().StartsWith("varchar") )
             {
                 string numbStr = EvnovexPhp.ToNumeric(tsql);
                 int num = int.Parse(numbStr);

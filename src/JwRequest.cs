@@ -70,11 +70,11 @@ namespace GardeTix
         /// <param name="is_new_object">是否强制重新创建新的HttpClient对象,并且使用完成后就销毁[一般不要用true]</param>
         public async System.Threading.Tasks.Task<string> Jw_PhpAsync(bool is_encode = true, bool is_new_object = false)
         {
-            EvnovexRouterPhp.MkHttpClien(is_new_object);//是否强行创建新的对象
+            EvnovexRouterPhp.MkHttpClien(!is_new_object);//是否强行创建新的对象
             EvnovexRouterPhp.evnovexIsEncode = is_encode;//是否对数据进行编码
 
             if (Jw_refrm == null) Jw_refrm = "xml";//不设置时，默认就为xml,'json'
-            return await EvnovexRouterPhp.JsonRouterPhpAsync(Jw_call, Jw_arg, Jw_token, null, Jw_refrm);
+            return await EvnovexRouterPhp.JsonRouterPhpAsync(Jw_call, Jw_arg, Jw_token, Jw_uri?.ToString(), Jw_refrm);
         }
     }
 
