@@ -269,7 +269,7 @@ namespace GardeTix
                         }
                         else
                         {
-                            rs += tag + string.Format("    [{0}] => {1}\n", ii, aval.ToString());
+                            rs += tag + string.Format("    [{0}] => {1}\n", ii, aval);
                             ii++;
                         }
                     }
@@ -330,9 +330,9 @@ namespace GardeTix
                 for (i = 1; i < chars.Length; i++)
                 {
                     char c = chars[i];
-                    // A separator ends the field only after an odd run of quotes, so a doubled
-                    // quote ("") inside the field never closes it.
-                    if (c == part && index % 2 == 1)
+                    // A separator, or the \r appended below, ends the field only after an odd run
+                    // of quotes, so a doubled quote ("") inside the field never closes it.
+                    if ((c == part || c == '\r') && index % 2 == 1)
                     {
                         break;  //只有如引号成对时才会退出
                     }

@@ -271,16 +271,14 @@ namespace GardeTix {
             EvnovexObject result = new EvnovexObject(oArge0);
             // Arrays become index-keyed objects first, so the merge matches items by index key.
             // Later sources overwrite earlier values under the same key.
-            result.ToPhpArray();
+            result.JData = result.ToPhpArray();
             JContainer jcon = result.JData as JContainer;
             foreach (var oarg in oArges) {
                 if (oarg is EvnovexObject) {
-                    ((EvnovexObject)oarg).ToPhpArray();
-                    jcon.Merge((oarg as EvnovexObject)?.JData);
+                    jcon.Merge(((EvnovexObject)oarg).ToPhpArray());
                 } else {
                     EvnovexObject oDatai = new EvnovexObject(oarg);
-                    oDatai.ToPhpArray();
-                    jcon.Merge(oDatai.JData);
+                    jcon.Merge(oDatai.ToPhpArray());
                 }
             }
             result.JData = jcon;

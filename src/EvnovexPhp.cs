@@ -953,8 +953,8 @@ namespace GardeTix
                         int mlen = stringCLenght(data, C, len);
                         if (mlen != len)
                         {
-                            string st1 = substr(data, idx1 + 2, len);
-                            var xx = arr_match("/^(.+?)\";(?:N|b|i|d|s|a|O|}|$)/m", st1);
+                            string st1 = substr(data, idx1 + 2, len + 2);
+                            var xx = arr_match("/^(.+?)\";(?:N|b|i|d|s|a|O|}|$)/s", st1);
                             st1 = xx[1];
                             val = st1;
                             C = idx1 + 4 + st1.Length;
@@ -1006,10 +1006,9 @@ namespace GardeTix
                         dict.Add(key1, value1);
                         if (!is_int(key1))
                             chr8n = false ;
-                        // The result becomes an object[] only if every key is an integer and the
-                        // first key is "0"; otherwise it is a Dictionary keyed by string.
-                        if (i == 0)
-                            if (key1 != "0")
+                        // The result becomes an object[] only if every key equals its position
+                        // (0, 1, 2, ...); otherwise, as after a gap, it is a Dictionary keyed by string.
+                        if (key1 != i.ToString())
                             {
                                 chr8n = false;
                             }
@@ -1079,8 +1078,7 @@ namespace GardeTix
                         dict.Add(key1, value1);
                         if (!is_int(key1))
                             chr8n = false;
-                        if (i == 0)
-                            if (key1 != "0")
+                        if (key1 != i.ToString())
                             {
                                 chr8n = false;
                             }
@@ -1401,11 +1399,11 @@ namespace GardeTix
         {
             string rst = str;
            
-            string ms2 = ".\\+*?[^]$(){}=!<>|:-";
+            string ms2 = "\\.+*?[^]$(){}=!<>|:-";
             // With no delimiter given, '/' is escaped as well; delimiter characters are added to
             // the set otherwise.
             if (delimiter == "")
-                ms2 = ".\\+*?[^]$(){}=!<>|:-/";
+                ms2 = "\\.+*?[^]$(){}=!<>|:-/";
             if (!String.IsNullOrEmpty(delimiter))
             {
                 var isa = delimiter;

@@ -211,7 +211,7 @@ namespace GardeTix
             {//linux系统
                 String split = Path.DirectorySeparatorChar.ToString();
                 string[] ary = EvnovexPhp.preg_split("/", path);
-                string spath = "";
+                string spath = path.StartsWith("/") ? "" : ".";
                 foreach (string pp in ary)
                 {
                     spath = spath + split + pp;
@@ -446,7 +446,7 @@ namespace GardeTix
                 }
                 else
                 {
-                    xml = "<data>" + data + "</data>";
+                    xml = "<data>" + EvnovexE4x.ToXmlValue(data, false) + "</data>";
                 }
 
 

@@ -299,7 +299,7 @@ namespace GardeTix
             timer.Elapsed += (s, e) =>
             {
                 count++;
-                if (max > 0 && count > max) timer.Stop();
+                if (max > 0 && count > max) { timer.Stop(); return; }
                 if (!func()) timer.Stop();//返回false时就停止执行
             };
             timer.Start();
