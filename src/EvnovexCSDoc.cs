@@ -512,9 +512,9 @@ img {
                 // A new summary drops whatever was gathered before, so doc lines without a
                 // following declaration are lost.
                 if (EvnovexPhp.preg_match("/<summary>/i", trow)) group = "";     //丢弃无结束标记的文本; 是违法的写法
-                // A trailing "{" is cut from public declarations so the name patterns below end at
-                // the name.
-                if ((m = EvnovexPhp.arr_match(@"^(.+)\{$", trow)) != null && EvnovexPhp.preg_match("/public/i", trow)) {
+                // A trailing "{" and the blanks before it are cut from public declarations and
+                // namespace lines so the name patterns below end at the name.
+                if ((m = EvnovexPhp.arr_match(@"^(.+?)\s*\{$", trow)) != null && EvnovexPhp.preg_match("/public|^namespace/i", trow)) {
                     trow = m[1];
                 }
                 if ((m = EvnovexPhp.arr_match(@"^\s*namespace\s+(.+)", trow)) != null) {

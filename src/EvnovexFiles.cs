@@ -386,7 +386,7 @@ namespace GardeTix
                         //文件为空 只建目录
                         if (theEntry.CompressedSize == 0)
                         {
-                            break;
+                            continue;
                         }
 
                         // Entries resolving outside unzippath are skipped, the same as in
@@ -1048,7 +1048,7 @@ namespace GardeTix
 			Quote = quote;
 
 			//GBK为中文字符
-			System.Text.Encoding encd = System.Text.Encoding.UTF8;
+			System.Text.Encoding encd = new System.Text.UTF8Encoding(false);
 			// Only "gbk" changes the encoding. Any other value, "bom" included, writes UTF-8.
 			if (EncdStr.ToLower() == "gbk")
 			{
@@ -1069,10 +1069,9 @@ namespace GardeTix
 			if (EncdStr.ToLower() == "bom" && !append)
 			{
 				byte[] UTF8_BOM = { 239, 187, 191 };
-				// The UTF8 encoding already writes a BOM on a new file, and these bytes go through
-				// the UTF-8 writer a second time. The result depends on that encoder's handling of
-				// characters above 127.
-				Fsw.Write(System.Text.Encoding.ASCII.GetString(UTF8_BOM));
+				// The writer's UTF-8 writes no BOM of its own, so these bytes go straight to the
+				// file, ahead of the first line.
+				Fsw.BaseStream.Write(UTF8_BOM, 0, UTF8_BOM.Length);
 			}
 		}
 

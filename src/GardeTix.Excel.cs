@@ -81,11 +81,11 @@ namespace GardeTix
         }
         public int GetRowCount()
         {
-            return Page.Dimension.End.Row;
+            return Page.Dimension?.End.Row ?? 0;
         }
         public int GetColCount()
         {
-            return Page.Dimension.End.Column;
+            return Page.Dimension?.End.Column ?? 0;
         }
         public void EachRows( Action<string[]> CallBack)
         {
@@ -234,6 +234,8 @@ namespace GardeTix
             {
                 csvStr = csvStr.Replace( "\n", "\r\n" );
             }
+            if ( !csvStr.EndsWith( "\n" ) )
+                csvStr += "\r\n";
             Page.Cells[ x, y ].LoadFromText( csvStr, opt );
         }
         // 设置--属性(公司/用户/标题/备注)
@@ -340,7 +342,7 @@ namespace GardeTix
                     // 如果是时间
                     if ( cc.GetType() != Type.GetType( "System.DateTime" ) )
                         continue;
-                    Page.SetValue( r1, c1, cc.ToString().Substring( 0, 10 ) );
+                    Page.SetValue( r1, c1, ( ( DateTime )cc ).ToString( "yyyy-MM-dd" ) );
                 }
             }
         }
