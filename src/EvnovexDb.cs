@@ -21,6 +21,7 @@ namespace GardeTix {
             string[][] arr = EvnovexPhp.preg_match_all(@"/(\([^\)\(]+,\n[^\)\(]+\))/s", s);
             if (arr != null) {
                 foreach (string row in arr[1]) {
+                    if (row.StartsWith("(\n")) continue; // 整个列表(无括号列时)不合并
                     string row2 = EvnovexPhp.preg_replace(@"\s*\n\s*", "", row);
                     s = s.Replace(row, row2);
                 }

@@ -105,6 +105,7 @@ namespace GardeTix
             if (connStr != null)
             {
                 conn = new MySqlConnection(connStr);
+                ConnSTR = new MySqlConnectionStringBuilder(connStr);
             }
             else
             {

@@ -18,6 +18,8 @@ namespace GardeTix
 		public string UnixPathLog = "/var/gardetix_cs/sqlite";
 		public string DbFile = "";
 		public SqliteConnection DbConn = null;
+		// DbBegin 开启的事务, 本类的命令都要带上它; 提交/回滚/结束后清空
+		SqliteTransaction DbTran = null;
 		
 		public EvnovexSqlite(string dbFile=null)
 		{
@@ -140,7 +142,7 @@ namespace GardeTix
 				ToErr("SqliteCol() 查询必须是select")	;
 				return null;
 			}
-			using (SqliteCommand cmd = new SqliteCommand(sql, DbConn))
+			using (SqliteCommand cmd = new SqliteCommand(sql, DbConn, DbTran))
 			{ 
 				NowColsCount = 0;
 				NowRowsCount = 0;
@@ -174,7 +176,7 @@ namespace GardeTix
 			}
 			NowColsCount = 0;
 			NowRowsCount = 0;
-			using (SqliteCommand cmd = new SqliteCommand(sql, DbConn))
+			using (SqliteCommand cmd = new SqliteCommand(sql, DbConn, DbTran))
 			{ 
 				using (SqliteDataReader reader = cmd.ExecuteReader())
 				{  
@@ -196,7 +198,7 @@ namespace GardeTix
 		{
 			NowColsCount = 0;
 			NowRowsCount = 0;
-			using (SqliteCommand   cmd = new SqliteCommand(       sql,       DbConn))
+			using (SqliteCommand   cmd = new SqliteCommand(       sql,       DbConn, DbTran))
 			{   
          		int num =  cmd.ExecuteNonQuery();   
          		// For DDL statements ExecuteNonQuery reports no changed rows, so NowRowsCount ends
@@ -217,7 +219,7 @@ namespace GardeTix
 				ToErr("SqliteEachCB() 查询必须是select")	;
 				return;
 			}
-			using (SqliteCommand cmd = new SqliteCommand(sql, DbConn))
+			using (SqliteCommand cmd = new SqliteCommand(sql, DbConn, DbTran))
 			{   
               bool IsReturn;
               
@@ -402,18 +404,20 @@ namespace GardeTix
 			NowRowsCount = 0;
 			// The query does not run here; it runs each time the returned object is enumerated, on
 			// the connection as it is at that moment.
-			return new EvnovexSqliteEach(DbConn,sql);
+			return new EvnovexSqliteEach(DbConn,sql,DbTran);
 			
 		}
 		
 		public class EvnovexSqliteEach
 		{
 			SqliteConnection DbConn;
+			SqliteTransaction DbTran;
 			string Sql;
 			public long NowColsCount = 0;
 			
-			public EvnovexSqliteEach(SqliteConnection dbConn, string sql) {
+			public EvnovexSqliteEach(SqliteConnection dbConn, string sql, SqliteTransaction tran = null) {
 				Sql = sql;
+				DbTran = tran;
 				DbConn = dbConn;
 			}
 
@@ -423,7 +427,7 @@ namespace GardeTix
 			/// </summary>
 			public  IEnumerator<Dictionary<string,string>> GetEnumerator()
 			{
-				using (SqliteCommand cmd = new SqliteCommand(Sql, DbConn))
+				using (SqliteCommand cmd = new SqliteCommand(Sql, DbConn, DbTran))
 				{ 
 					using (SqliteDataReader reader = cmd.ExecuteReader())
 					{ 
@@ -451,7 +455,7 @@ namespace GardeTix
 		{
 			
 			// Throws if DbConn is null, for example after Dispose.
-			return DbConn.BeginTransaction();
+			return DbTran = DbConn.BeginTransaction();
 		}
 		
 		/// <summary>
@@ -464,6 +468,7 @@ namespace GardeTix
 			// Setting the parameter to null does not clear the caller's reference.
 			tran.Dispose();
 			tran = null;
+			DbTran = null;
 		}
 		
 		/// <summary>
@@ -473,6 +478,7 @@ namespace GardeTix
 		public void DbCommit(SqliteTransaction tran)
 		{
 			tran.Commit();
+			DbTran = null;
 		}
 		
 		/// <summary>
@@ -482,6 +488,7 @@ namespace GardeTix
 		public void DbRollBack(SqliteTransaction tran)
 		{
 			tran.Rollback();
+			DbTran = null;
 		}
 
 		
@@ -696,7 +703,7 @@ namespace GardeTix
 					string v2 = "";
 					string k2 = karr[k];
 					if(ExistsTable("_col")) {
-						v2 = this.SqlCol("select colName from _col where colCode='"+k2?.Replace("'", "''")+"' and colTab in ("+tableName+")");
+						v2 = this.SqlCol("select colName from _col where colCode='"+k2?.Replace("'", "''")+"' and colTab in ("+tableName+")") ?? "";
 					}
 					headArr.Add(k2, v2);
 					break;
