@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -20,6 +21,15 @@ namespace GardeTix.Tests
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             // Timers, HttpListener and the async clients all wait on pool threads.
             ThreadPool.SetMinThreads(16, 16);
+        }
+
+        // The library's readers offer GetEnumerator alone, for foreach.
+        public static List<T> Rows<T>(Func<IEnumerator<T>> getEnumerator)
+        {
+            var rows = new List<T>();
+            var e = getEnumerator();
+            while (e.MoveNext()) rows.Add(e.Current);
+            return rows;
         }
 
         // A new folder under /tmp; its name holds no dot, as EvnovexPhp.rename asks.
