@@ -53,7 +53,7 @@ namespace GardeTix.Tests
     {
         // job 16
         [Fact]
-        public void TcpRequest()
+        public async Task TcpRequest()
         {
             var server = new TcpListener(IPAddress.Loopback, 0);
             server.Start();
@@ -70,13 +70,13 @@ namespace GardeTix.Tests
                 }
             });
             Assert.Equal("re:ping", Encoding.ASCII.GetString(EvnovexIo.TcpGet("127.0.0.1", port, Encoding.ASCII.GetBytes("ping"), 5)));
-            serve.Wait();
+            await serve;
             server.Stop();
         }
 
         // job 27
         [Fact]
-        public void HttpClientPagesJsonAndFiles()
+        public async Task HttpClientPagesJsonAndFiles()
         {
             using (var http = new TestHttp())
             {
@@ -89,14 +89,14 @@ namespace GardeTix.Tests
                 Assert.EndsWith("\nv=1&w=2", wget.GetPage("/p", "v=1&w=2"));
                 Assert.Contains("type=application/json; charset=UTF-8\n{\"j\":1}", wget.GetPage("/p", "{\"j\":1}"));
                 Assert.EndsWith("type=application/json\n{\"x\":1}", wget.GetJson("/j", "{\"x\":1}"));
-                Assert.StartsWith("GET /a", wget.GetPageAsync("/a").Result);
-                Assert.StartsWith("POST /j", wget.GetJsonAsync(http.Url + "/j", "{}").Result);
+                Assert.StartsWith("GET /a", await wget.GetPageAsync("/a"));
+                Assert.StartsWith("POST /j", await wget.GetJsonAsync(http.Url + "/j", "{}"));
 
                 string dir = Setup.TempDir();
                 Assert.Equal("r.txt", wget.DownloadFile(dir + "/d.bin", "/file"));
                 Assert.StartsWith("GET /file", File.ReadAllText(dir + "/d.bin"));
                 Assert.Null(wget.DownloadFile(dir + "/e.bin", "/other"));
-                Assert.StartsWith("GET /b", Encoding.UTF8.GetString(wget.DownloadBuffAsync("/b").Result));
+                Assert.StartsWith("GET /b", Encoding.UTF8.GetString(await wget.DownloadBuffAsync("/b")));
 
                 string up = wget.UploadBuff(new byte[] { 65, 66 }, "/up", "k=v", null, "fk", "c.bin");
                 Assert.Contains("type=multipart/form-data; boundary=", up);
@@ -106,7 +106,7 @@ namespace GardeTix.Tests
                 Assert.Contains("name=\"Filedata\"; filename=\"f.txt\"\r\nContent-Type: application/octet-stream\r\n\r\nfile text", wget.UploadFile(dir + "/f.txt", "/up"));
                 Assert.Null(wget.UploadFile(dir + "/none.txt", "/up"));
                 Assert.Contains("filename=\"clientFile\"\r\nContent-Type: application/octet-stream\r\n\r\nplain words", wget.UploadText("plain words", "/up"));
-                Assert.Contains("AB", wget.UploadBuffAsync(new byte[] { 65, 66 }, "/up").Result);
+                Assert.Contains("AB", await wget.UploadBuffAsync(new byte[] { 65, 66 }, "/up"));
             }
         }
 
