@@ -1007,7 +1007,8 @@ namespace GardeTix
                         if (!is_int(key1))
                             chr8n = false ;
                         // The result becomes an object[] only if every key equals its position
-                        // (0, 1, 2, ...); otherwise, as after a gap, it is a Dictionary keyed by string.
+                        // (0, 1, 2, ...); otherwise, as after a gap in the keys, it is a Dictionary
+                        // keyed by string.
                         if (key1 != i.ToString())
                             {
                                 chr8n = false;
