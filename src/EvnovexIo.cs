@@ -48,7 +48,7 @@ namespace GardeTix
                 {
                     // With no quote given, any of backtick, single or double quote is stripped,
                     // and the two ends need not match.
-                    mat = Regex.Match(value, @"^[`'""](.+)[`'""]$");
+                    mat = Regex.Match(value, @"^[`'""](.*)[`'""]$");
                 }
                 else
                 {
@@ -65,9 +65,8 @@ namespace GardeTix
                         st = @"\" + st;
                         ed = @"\" + ed;
                     }
-                    // At least one char must sit between the marks, so a bare pair such as '' is
-                    // returned unchanged.
-                    mat = Regex.Match(value, $"^[{st}](.+)[{ed}]$");
+                    // A bare pair such as '' gives "".
+                    mat = Regex.Match(value, $"^[{st}](.*)[{ed}]$");
                 }
                 if (mat.Groups.Count > 1)
                 {
@@ -544,11 +543,11 @@ namespace GardeTix
                 EvnovexSys.MkdirApache(filepath);
             }
             // The file is renamed to .old once its row count passes maxRow, so the next write
-            // starts a new file; an existing .old file makes the move throw.
+            // starts a new file; the newest move replaces an older .old file.
             int rc = EvnovexWriteLines.PutLog(fname, mess, "");
             if (rc > maxRow)
             {
-                File.Move(fname, fname + ".old");
+                File.Move(fname, fname + ".old", true);
             }
             if (echo) EvnovexPhp.print(mess + "\n", 0, false);
         }

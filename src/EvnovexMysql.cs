@@ -357,7 +357,7 @@ namespace GardeTix
                 okfields.Add(fd0, "1");
                 if (EvnovexPhp.substr(colNote, 0, 1) == ";")  //　; 开头说明不能显示
                 {
-                    okfields[fd0] = "";
+                    okfields.Remove(fd0);
                     continue;
                 }
                 if (mview != null)
@@ -477,7 +477,7 @@ namespace GardeTix
                 List<string> ls = EvnovexIo.Csv2List(fdArr.ToString());
                 foreach (string x in ls)
                 {
-                    var ar = EvnovexPhp.arr_match("/^(.+?)[:=](.+)$/", x);
+                    var ar = EvnovexPhp.arr_match("/^(.+?)[:=](.*)$/", x);
                     string s1 = ar[1];
                     string s2 = EvnovexIo.TrimYH(ar[2]);
                     row.Add(s1, s2);
@@ -739,7 +739,7 @@ namespace GardeTix
             List<string> tbs = new List<string>();
             List<string> fds = new List<string>();
             //　提取 from 后面的［表格名 ＋ 子select语句名］
-            var rs = EvnovexPhp.arr_match("/select\\s+(.+)\\s+from\\s+(.+?)\\s*(?:where|limit|order|group|$)/is", sql);
+            var rs = EvnovexPhp.arr_match("/select\\s+(.+)\\s+from\\s+(.+?)\\s*(?:\\b(?:where|limit|order|group)\\b|$)/is", sql);
             if (rs == null) return null;
             string a1 = rs[2].Trim();
             var a2 = EvnovexIo.ListArr(a1);
@@ -761,7 +761,7 @@ namespace GardeTix
             if (!EvnovexPhp.preg_match(@"/\(\s*select\s.+\sas\s/is", fd_strs))
             {   //不存在子sql语句中  否则截获所有的子sql语句提取表名  类似 (select * from uuu as u where u.id=x.id)
                 //再次提取最靠近前的 select词组　
-                rs = EvnovexPhp.arr_match("/select\\s+(.+?)\\s+from\\s+(.+?)\\s*(?:where|limit|order|group|$)/is", sql);
+                rs = EvnovexPhp.arr_match("/select\\s+(.+?)\\s+from\\s+(.+?)\\s*(?:\\b(?:where|limit|order|group)\\b|$)/is", sql);
                 if (rs != null)
                 {
                     fd_strs = rs[1].Trim(); //去掉多读字符　
@@ -787,7 +787,7 @@ namespace GardeTix
             string dbName1 = ConnSTR.Database;
             if (itm0 == "*")
             {
-                string tbs_in = "'" + string.Join("','", Array.ConvertAll(a1.Split(','), EscapeValue)) + "'";
+                string tbs_in = "'" + string.Join("','", Array.ConvertAll(tbs.ToArray(), EscapeValue)) + "'";
                 string sql0 = "select * from information_schema.COLUMNS where table_schema = '" + EscapeValue(dbName1) + "' and table_name in (" + tbs_in + ") order by table_name,ORDINAL_POSITION";
                 var rows1 = SqlRows(sql0);
                 foreach (var rw in rows1)

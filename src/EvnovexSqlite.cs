@@ -515,11 +515,11 @@ namespace GardeTix
 			string sql = this.SqlCol("select sql from sqlite_master where name='"+tableName?.Replace("'", "''")+"' and type = 'table'");
 			sql = EvnovexDb.FormatCreateTabSql(sql)	;
 			// First looks for a table-level "PRIMARY KEY (a,b)" clause, then for a column line
-			// ending in "PRIMARY KEY,", which depends on the layout that FormatCreateTabSql
-			// produces.
+			// (one per line, as FormatCreateTabSql lays it out) holding PRIMARY KEY without
+			// AUTOINCREMENT.
 			string[]? match = EvnovexPhp.arr_match(@"/PRIMARY\sKEY\s*\((.+?)\)/is",sql );
 			if(match == null) {
-				match = EvnovexPhp.arr_match(@"/^\s*(.+?)\s.+PRIMARY\sKEY,$/im", sql);
+				match = EvnovexPhp.arr_match(@"/^[ \t]+(.+?)[ \t].*PRIMARY[ \t]+KEY(?!.*AUTOINCREMENT)/im", sql);
 			}
 			
 			if(match!=null) {
@@ -558,7 +558,7 @@ namespace GardeTix
 			if(fdArr is string) {
 				List<string> ls = EvnovexIo.Csv2List(fdArr.ToString(),',','"');
 				foreach(string it in ls) {
-					string[] match = EvnovexPhp.arr_match(@"/^(.+?)[:=](.+)$/", it);
+					string[] match = EvnovexPhp.arr_match(@"/^(.+?)[:=](.*)$/", it);
 					string k = match[1];
 					string v = EvnovexIo.TrimYH(match[2]) ;
 					// Add throws if the same field appears twice in the string.
@@ -671,10 +671,16 @@ namespace GardeTix
 		/// <returns></returns>
 		public Dictionary<string,string> GetHead(string tableName, string refarm="kt") 
 		{ 
-			// tableName may be a comma list; each name is quoted for the IN clause, but SqlCol
-			// reads only the first matching table's sql.
-			tableName = EvnovexIo.CsvAddQuote(tableName,"'");
 			Dictionary<string,string> headArr = new Dictionary<string,string>();
+			// tableName may be a comma list: every listed table's columns come back, a name that
+			// two tables share from the first of them.
+			if(tableName.Contains(",")) {
+				foreach(string tab in EvnovexIo.Csv2List(tableName)) {
+					foreach(KeyValuePair<string,string> item in GetHead(tab.Trim(), refarm)) headArr.TryAdd(item.Key, item.Value);
+				}
+				return headArr;
+			}
+			tableName = EvnovexIo.CsvAddQuote(tableName,"'");
 			string sql = this.SqlCol("select sql from sqlite_master where name in ("+tableName+") and type = 'table'");	
 			if(sql==null) {
 				ToErr("GetHeah()错误, "+tableName+"不存在");
@@ -682,11 +688,11 @@ namespace GardeTix
 			}
 			sql = EvnovexDb.FormatCreateTabSql(sql);
 			// Takes the column name and type from each indented line of the formatted CREATE sql,
-			// first with quoted names and then with bare ones.
-			string[][] match2 = EvnovexPhp.preg_match_all(@"/^\s+""(.+?)""\s+(.+?)\s+/m", sql, true);
+			// first with quoted names and then with bare ones; a table constraint line is no column.
+			string[][] match2 = EvnovexPhp.preg_match_all(@"/^[ \t]+""(.+?)""[ \t]+(.+?)(?:[ \t]|,?$)/m", sql, true);
 			
 			if(match2==null) {
-				match2 = EvnovexPhp.preg_match_all(@"/^\s+(.+?)\s+(.+?)\s+/m", sql, true);
+				match2 = EvnovexPhp.preg_match_all(@"/^[ \t]+(?!(?:PRIMARY|UNIQUE|CHECK|FOREIGN|CONSTRAINT)\s)(\S+?)[ \t]+(.+?)(?:[ \t]|,?$)/im", sql, true);
 			}			
 			string[] karr = match2[1];
 			string[] varr = match2[2];
@@ -719,10 +725,10 @@ namespace GardeTix
 				case "kd": // 默认值				
 					string k4 = karr[k];
 					// k4 goes into the pattern as-is, so regex characters in a column name change
-					// what it matches.
-					string[]? arr4 = EvnovexPhp.arr_match(@"/^\s+""" + k4 +@"""\s.+DEFAULT\s+'(.*?)'.*,$/im", sql);
+					// what it matches. The name may be quoted or bare, the default quoted or not.
+					string[]? arr4 = EvnovexPhp.arr_match(@"/^[ \t]+""?" + k4 +@"""?[ \t].*DEFAULT\s+(?:'(.*?)'|([^\s,]+))/im", sql);
 					string v4 = "";
-					if(arr4!=null) v4 = arr4[1];
+					if(arr4!=null) v4 = arr4[1] + arr4[2];
 					headArr.Add(k4, v4);
 					break;
 				default:
@@ -782,7 +788,7 @@ namespace GardeTix
 			foreach(string tabname in allTabNameList) {
 				Dictionary<string,string> arr = this.GetHead(tabname);
 				foreach(KeyValuePair<string,string> item in arr) {
-					allFdArr.Add(item.Key, item.Value);
+					allFdArr.TryAdd(item.Key, item.Value); // 同名列取第一个表的
 				}
 				string tname = "";
 				if(ExistsTable("_tab")) tname = this.SqlCol("select tabName from _tab where tabCode='"+tabname?.Replace("'", "''")+"'");
@@ -813,9 +819,9 @@ namespace GardeTix
 				string lock1 = "0";
 				string select = "1";
 				string edit = "0";
-				// Throws KeyNotFoundException when a selected name, such as an alias, is not a
-				// column of any listed table.
-				string tmpval = allFdArr[allitem];
+				// A selected name that is no column of the listed tables (an alias or a computed
+				// column) is written with empty type and note. 当成 虚拟列 或别名
+				string tmpval = allFdArr.ContainsKey(allitem) ? allFdArr[allitem] : "";
 
 				if(tmpval!="") {
 					string typelen = "";
@@ -828,16 +834,16 @@ namespace GardeTix
 					if(matchs3!=null) typelx = matchs3[1];
 					type = typelx;
 					if(noteArr!=null) 	nval = noteArr.ContainsKey(allitem) ? noteArr[allitem] : "";
-					// This overwrites the noteArr value from the line above, so only the _col name
-					// from defArr is used.
-					nval = defArr[allitem];
+					// A note given in noteArr is used for its column, the _col name from defArr
+					// otherwise.
+					if(noteArr==null || !noteArr.ContainsKey(allitem)) nval = defArr[allitem];
 					emptynull = "";
 				}
 				fdSelArr.Add(allitem,"1");
 				// A note starting with ';' hides the column: it is dropped from thead and tbody
 				// and not counted in col_count.
 				if(EvnovexPhp.substr(nval,0,1)==";") {
-					fdSelArr[allitem] = "";
+					fdSelArr.Remove(allitem);
 					continue;
 				}
 				if(viewFdNameList!=null) {
@@ -906,7 +912,7 @@ namespace GardeTix
 			List<string> fdArr = new List<string>();
 			// The greedy first pattern takes the table list from the last "from"; the lazy pattern
 			// at 838 re-reads the field list unless it holds a subquery with an alias.
-			string[]? match = EvnovexPhp.arr_match(@"/select\s+(.+)\s+from\s+(.+?)\s*(?:where|limit|order|group|$)/is", sql);
+			string[]? match = EvnovexPhp.arr_match(@"/select\s+(.+)\s+from\s+(.+?)\s*(?:\b(?:where|limit|order|group)\b|$)/is", sql);
 			if(match==null) return null;
 			string s = match[2].Trim();
 			string[] tarr = EvnovexIo.ListArr(s);
@@ -924,7 +930,7 @@ namespace GardeTix
 			s = match[1].Trim();
 			bool match2 = EvnovexPhp.preg_match(@"/\(\s*select\s.+\sas\s/is", s, null);
 			if(!match2) {
-				match = EvnovexPhp.arr_match(@"/select\s+(.+?)\s+from\s+(.+?)\s*(?:where|limit|order|group|$)/is", sql);
+				match = EvnovexPhp.arr_match(@"/select\s+(.+?)\s+from\s+(.+?)\s*(?:\b(?:where|limit|order|group)\b|$)/is", sql);
 				if(match!=null) {
 					s = match[1].Trim();
 				}
@@ -946,9 +952,9 @@ namespace GardeTix
 
 			string t5 = s.Trim();
 			// For "*", columns come from each table's CREATE sql in the order the tables are
-			// listed in FROM.
+			// listed in FROM, by the table names taken above.
 			if(t5=="*") {
-				foreach(string tab in tarr) {
+				foreach(string tab in tabArr) {
 					Dictionary<string,string>.KeyCollection xkeys = this.GetHead(tab).Keys;
 					foreach(string k in xkeys) {
 						fdArr.Add(k);

@@ -77,6 +77,56 @@ namespace GardeTix.Tests
             }
         }
 
+        // GetHead, GetMainKeys, SqlUpsert, SqlMxml and SelectParse on ordinary table forms
+        [Fact]
+        public void SqliteTableFormsKeysAndMxml()
+        {
+            using (var db = new EvnovexSqlite())
+            {
+                db.SqlExe("create table p (id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT, city TEXT)");
+                db.SqlExe("create table goods (code CHAR(8) PRIMARY KEY NOT NULL, title VARCHAR(40) NOT NULL DEFAULT '无名', qty INTEGER DEFAULT 1)");
+                db.SqlExe("create table item (label TEXT, code TEXT PRIMARY KEY, descr TEXT)");
+                db.SqlExe("create table first (code TEXT PRIMARY KEY, name TEXT)");
+                db.SqlExe("create table last (name TEXT, code TEXT PRIMARY KEY)");
+                db.SqlExe("create table sales_order (sid TEXT, amount INTEGER DEFAULT 1, PRIMARY KEY (sid))");
+
+                Assert.Equal(new Dictionary<string, string> { { "id", "INTEGER" }, { "name", "TEXT" }, { "city", "TEXT" } }, db.GetHead("p"));
+                Assert.Equal(new Dictionary<string, string> { { "code", "" }, { "title", "无名" }, { "qty", "1" } }, db.GetHead("goods", "kd"));
+                Assert.Equal(new[] { "sid", "amount" }, db.GetHead("sales_order", "kn").Keys);
+                Assert.False(db.ExistsCol("sales_order", "PRIMARY"));
+                Assert.Equal(new[] { "id", "name", "city", "label", "code", "descr" }, db.GetHead("p, item", "kn").Keys);
+
+                foreach (string t in new[] { "goods", "item", "first", "last" }) Assert.Equal(new[] { "code" }, db.GetMainKeys(t));
+                Assert.Equal(new[] { "@id" }, db.GetMainKeys("p"));
+                Assert.Equal(new[] { "sid" }, db.GetMainKeys("sales_order"));
+                Assert.Equal(1, db.SqlUpsert("goods", "code=C3,title="));
+                Assert.Equal(-1, db.SqlUpsert("goods", "code=C3,title=''"));
+                Assert.Equal("", db.SqlCol("select title from goods where code='C3'"));
+                Assert.Equal(1, db.SqlUpsert("item", "code=C3,label=蓝"));
+                Assert.Equal(1, db.SqlUpsert("p", "name=bob,city=x"));
+
+                Assert.True(db.WriteColNote("p", "name=姓名,city=;隐藏"));
+                var mxml = new EvnovexE4xMxml(db.SqlMxml("select id, name, city from p", new Dictionary<string, string> { { "id", "编号" } }));
+                Assert.Equal(new[] { "id", "name" }, mxml.FindMxml_headFieldNames());
+                Assert.Equal("编号", mxml.FindMxml_headAttr("id", "note"));
+                Assert.Equal("姓名", mxml.FindMxml_headAttr("name", "note"));
+                Assert.Null(mxml.SelectSingleNode("//tbody/row/city"));
+                Assert.Equal("2", mxml.GetXml("..col_count"));
+                mxml = new EvnovexE4xMxml(db.SqlMxml("select id, name as nm, count(*) as n from p"));
+                Assert.Equal("bob", mxml.FindMxml_FieldValue("id", "1", "nm"));
+                Assert.Equal("", mxml.FindMxml_headAttr("n", "type"));
+                mxml = new EvnovexE4xMxml(db.SqlMxml("select title, label from goods, item where goods.code = item.code"));
+                Assert.Equal("蓝", mxml.FindMxml_FieldValue("title", "", "label"));
+                Assert.Equal("40", mxml.FindMxml_headAttr("title", "length"));
+
+                Assert.Equal(new[] { "sales_order" }, db.SelectParse("select sid, amount from sales_order")["tabnames"]);
+                Assert.Equal("0", new EvnovexE4xMxml(db.SqlMxml("select sid, amount from sales_order")).GetXml("..row_count"));
+                var sel = db.SelectParse("select * from p, goods as g");
+                Assert.Equal(new[] { "goods", "p" }, sel["tabnames"]);
+                Assert.Equal(new[] { "id", "name", "city", "code", "title", "qty" }, sel["fdnames"]);
+            }
+        }
+
         [Fact]
         public void SqliteCommitAndRollback()
         {
@@ -149,6 +199,15 @@ namespace GardeTix.Tests
                 Assert.Equal("名称", mxml.FindMxml_headAttr("name", "note"));
                 Assert.Equal("1", mxml.FindMxml_headAttr("name", "edit"));
                 Assert.Equal("物品", mxml.GetXml("..gt_item.tabName"));
+
+                Assert.Equal(-1, db.SqlUpsert("gt_item", "id=2,name="));
+                Assert.Equal("", db.SqlCol("select name from gt_item where id=2"));
+                Assert.Null(new EvnovexE4xMxml(db.SqlMxml("select * from gt_item")).SelectSingleNode("//tbody/row/qty"));
+                Assert.Equal("2", new EvnovexE4xMxml(db.SqlMxml("select * from gt_item")).GetXml("..col_count"));
+                db.SqlExe("drop table if exists gt_sales_order");
+                db.SqlExe("create table gt_sales_order (sid int primary key, amount int)");
+                Assert.Equal(new[] { "gt_sales_order" }, db.SelectParse("select sid, amount from gt_sales_order")["tabnames"]);
+                Assert.Equal(new[] { "id", "name", "qty", "sid", "amount" }, db.SelectParse("select * from gt_item, gt_sales_order")["fdnames"]);
 
                 var tran = db.DbBegin();
                 db.SqlExe("insert into gt_item(name) values('gone')");
