@@ -524,11 +524,11 @@ img {
                     // A line ending in ")" counts as a method; every other line first counts as a
                     // property.
                     if (EvnovexPhp.preg_match(@"\)$", trow)) progItemType = "###方法";
-                    if ((m = EvnovexPhp.arr_match(@"class\s+(.+)", trow)) != null) {
+                    if ((m = EvnovexPhp.arr_match(@"class\s+([^\s:{]+)", trow)) != null) {
                         className = m[1];
                         progItemType = "##类";
                     }
-                    if ((m = EvnovexPhp.arr_match(@"inface\s+(.+)", trow)) != null) {
+                    if ((m = EvnovexPhp.arr_match(@"interface\s+([^\s:{]+)", trow)) != null) {
                         className = m[1];
                         progItemType = "##接口";
                     }

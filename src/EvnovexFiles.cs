@@ -52,11 +52,11 @@ namespace GardeTix
                             }
                         }
                         // This check is not an else, so a path is tested as both a folder and a
-                        // file. Plain files are always added at their original relative location,
-                        // whatever IsDirStruct is.
+                        // file. Plain files keep their relative location with IsDirStruct, and go
+                        // in at the archive root without it.
                         if (File.Exists(path))
                         {
-                            zip.AddFile(path);
+                            zip.AddFile(path, IsDirStruct ? null : "");
                         }
                     }
                     zip.Save(strZipName);
@@ -179,10 +179,9 @@ namespace GardeTix
             {
                 using (StreamReader sw = new StreamReader(file))
                 {
-                    for (int i = 0; i < count; i++)
+                    // Reading stops at the end of the file, as the negative count does.
+                    for (int i = 0; i < count && !sw.EndOfStream; i++)
                     {
-                        // Past the end of the file, ReadLine returns null, so each extra requested
-                        // line adds only "\n".
                         tr = tr + sw.ReadLine() + "\n";
                     }
                 }
@@ -237,10 +236,12 @@ namespace GardeTix
             {
                 int deep = 0;
                 string parPath = path;
+                // The start folder itself is looked at first, then each parent up to the root.
+                string _here = Path.Combine(Path.GetFullPath(path), pathfilename);
+                if (File.Exists(_here))
+                    return _here;
                 do
                 {
-                    // The search starts at the parent of path, not at path itself, so a file
-                    // directly inside the start folder is never found by the upward search.
                     parPath = Directory.GetParent(parPath).FullName;
                     string _path = Path.Combine(parPath, pathfilename);
                     if (File.Exists(_path))
@@ -525,9 +526,9 @@ namespace GardeTix
             {
                 Ionic.Zip.ZipEntry en = new Ionic.Zip.ZipEntry();
                 // RemoveEntry runs first so the added file replaces an existing entry with the
-                // same path instead of clashing. A dir of "/aa/bb/" gives a name with doubled
-                // slashes, which may not match the stored entry.
-                en.FileName = dir + "/" + EvnovexPhp.basename(file);
+                // same path instead of clashing. The name is built as the entry is stored: a dir
+                // of "/aa/bb/" gives "aa/bb/f.txt".
+                en.FileName = dir.Trim('/') + "/" + EvnovexPhp.basename(file);
                 zip.RemoveEntry(en);
 
                 // The password is set after opening, so it applies only to entries added from here
@@ -656,8 +657,8 @@ namespace GardeTix
             // last index to cut entry names down to relative paths.
             if (strFile[strFile.Length - 1] != Path.DirectorySeparatorChar) strFile += Path.DirectorySeparatorChar;
 
-            //压缩后文件夹
-            if (!EvnovexPhp.file_exists(EvnovexPhp.dirname(strZip), false))
+            //压缩后文件夹 (无目录的文件名即当前目录)
+            if (EvnovexPhp.dirname(strZip) != "" && !EvnovexPhp.file_exists(EvnovexPhp.dirname(strZip), false))
             {
                 return "err!目录不存在 => " + EvnovexPhp.dirname(strZip);
             }
@@ -816,11 +817,12 @@ namespace GardeTix
 
 		public IEnumerator<List<string>> GetEnumerator()
 		{
-			// Each enumeration rewinds the stream, but the reader's own buffer is not cleared. A
-			// second pass over a partly read file may therefore pick up stale buffered text first.
+			// Each enumeration rewinds the stream and reads it through a new reader, so no text
+			// buffered by an earlier pass is left and a BOM is skipped again.
 			if (reader.BaseStream.Position != 0)
 			{
 				reader.BaseStream.Position = 0;
+				reader = new StreamReader(reader.BaseStream, reader.CurrentEncoding);
 			}
 
 			string csvStr;
@@ -886,6 +888,7 @@ namespace GardeTix
 			if (reader.BaseStream.Position != 0)
 			{
 				reader.BaseStream.Position = 0;
+				reader = new StreamReader(reader.BaseStream, reader.CurrentEncoding);
 			}
 
 			string str;
@@ -1080,9 +1083,9 @@ namespace GardeTix
         public static int PutLog(string file, string mess, string ymd = "")
         {
             if (ymd == "") ymd = EvnovexPhp.date("Y-m-d H:i:s");
-            // "-" is replaced by blank padding in place of the timestamp, so continuation lines
-            // line up under stamped ones.
-            if (ymd == "-") ymd = "                ";
+            // "-" is replaced by blank padding as wide as the "Y-m-d H:i:s" stamp, so continuation
+            // lines line up under stamped ones.
+            if (ymd == "-") ymd = "                   ";
             string txt = ymd + " " + mess + "\n";
             File.AppendAllText(file, txt);
             // The return value is the file's total line count after the append, and the whole file

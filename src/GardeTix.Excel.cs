@@ -230,13 +230,19 @@ namespace GardeTix
             var opt = new ExcelTextFormat( );
             opt.TextQualifier = quote;
             opt.Delimiter = part;
+            // EPPlus 4.5.3.3 读到最后一行的值要末尾有换行, 换行后的空行跳过
+            opt.SkipLinesEnd = 1;
             if ( !csvStr.Contains("\r\n") )
             {
                 csvStr = csvStr.Replace( "\n", "\r\n" );
             }
             if ( !csvStr.EndsWith( "\n" ) )
                 csvStr += "\r\n";
-            Page.Cells[ x, y ].LoadFromText( csvStr, opt );
+            int rows = GetRowCount( );
+            var range = Page.Cells[ x, y ].LoadFromText( csvStr, opt );
+            // 跳过的空行仍留下空单元格: 在原表尾之后的去掉, 表只到文本的最后一行
+            if ( range.End.Row >= rows )
+                Page.Cells[ range.End.Row + 1, y, range.End.Row + 1, range.End.Column ].Clear( );
         }
         // 设置--属性(公司/用户/标题/备注)
         public void SetNote( string bm, string user, string title, string note = "" )

@@ -90,7 +90,7 @@ namespace GardeTix.Tests
                 Assert.Equal(3, old.Length);
                 Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d three$", old[2]);
                 Assert.Equal(1, EvnovexWriteLines.PutLog(rel + "/x.log", "more", "-"));
-                Assert.Equal("                 more", File.ReadAllLines(rel + "/x.log")[0]);
+                Assert.Equal(new string(' ', 20) + "more", File.ReadAllLines(rel + "/x.log")[0]);
                 // each later move replaces the .old file
                 foreach (string m in new[] { "4", "5", "6", "7", "8" }) EvnovexIo.WriteLogFile(rel + "/x.log", m, false, 2);
                 Assert.EndsWith(" 8", File.ReadAllLines(rel + "/x.log.old")[2]);

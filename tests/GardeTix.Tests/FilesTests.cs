@@ -44,6 +44,11 @@ namespace GardeTix.Tests
             Assert.Equal("ok!", EvnovexFiles.EvnovexUnZip(dir + "/one.zip", dir + "/un1", "pw"));
             Assert.Equal("single", File.ReadAllText(dir + "/un1/one.txt"));
             Assert.StartsWith("err!", EvnovexFiles.EvnovexZipFile(dir + "/missing.txt"));
+            // a bare zip name is the current folder
+            string bare = "gtx" + Guid.NewGuid().ToString("N") + ".zip";
+            Assert.Equal("ok!", EvnovexFiles.EvnovexZip(dir + "/src", bare));
+            Assert.Equal(3, EvnovexFiles.ZipBarFilesCount(bare));
+            File.Delete(bare);
         }
 
         [Fact]
@@ -55,6 +60,9 @@ namespace GardeTix.Tests
             Assert.True(EvnovexFiles.CompressMulti(new List<string> { dir + "/data" }, dir + "/m.zip", true));
             Assert.True(EvnovexFiles.Decompression(dir + "/m.zip", dir + "/out", true));
             Assert.Equal("D", File.ReadAllText(dir + "/out/data/d.txt"));
+            Assert.True(EvnovexFiles.CompressMulti(new List<string> { dir + "/data/d.txt" }, dir + "/f.zip", false));
+            Assert.True(EvnovexFiles.Decompression(dir + "/f.zip", dir + "/flat", true));
+            Assert.Equal(new[] { "d.txt" }, Directory.GetFileSystemEntries(dir + "/flat").Select(Path.GetFileName));
             Assert.False(EvnovexFiles.CompressMulti(new List<string> { dir + "/data" }, dir + "/no/m.zip", true));
         }
 
@@ -68,6 +76,10 @@ namespace GardeTix.Tests
             Assert.Equal("ok!", EvnovexFiles.EvnovexZipAddFile(dir + "/z.zip", dir + "/b.txt", "in/dir"));
             Assert.Equal("first", EvnovexFiles.EvnovexUnZipFile2String(dir + "/z.zip", "a.txt"));
             Assert.Equal("中文 second", EvnovexFiles.EvnovexUnZipFile2String(dir + "/z.zip", "in\\dir\\b.txt"));
+            Assert.Equal("ok!", EvnovexFiles.EvnovexZipAddFile(dir + "/z.zip", dir + "/b.txt", "/aa/bb/"));
+            File.WriteAllText(dir + "/b.txt", "again");
+            Assert.Equal("ok!", EvnovexFiles.EvnovexZipAddFile(dir + "/z.zip", dir + "/b.txt", "/aa/bb/"));
+            Assert.Equal("again", EvnovexFiles.EvnovexUnZipFile2String(dir + "/z.zip", "aa/bb/b.txt"));
             Assert.Equal("", EvnovexFiles.EvnovexUnZipFile2String(dir + "/z.zip", "none.txt"));
             Assert.StartsWith("err!", EvnovexFiles.EvnovexUnZipFile2String(dir + "/none.zip", "a.txt"));
         }
@@ -88,7 +100,9 @@ namespace GardeTix.Tests
             Assert.Null(EvnovexFiles.Find(dir + "/none"));
             Assert.Equal("l1\nl2\n", EvnovexFiles.Head(dir + "/a/b/one.log", 2));
             Assert.Equal("l2\nl3\n", EvnovexFiles.Head(dir + "/a/b/one.log", -2));
+            Assert.Equal("l1\nl2\nl3\n", EvnovexFiles.Head(dir + "/a/b/one.log", 5));
             Assert.Equal(dir + "/top.cfg", EvnovexFiles.FindTopFile(dir + "/a/b", "top.cfg"));
+            Assert.Equal(dir + "/a/b/one.log", EvnovexFiles.FindTopFile(dir + "/a/b", "one.log"));
             Assert.Equal(dir + "/a/b/one.log", EvnovexFiles.FindTopFile(dir, "b/one.log", false));
             Assert.Null(EvnovexFiles.FindTopFile(dir + "/a", "none.cfg"));
         }
@@ -113,6 +127,18 @@ namespace GardeTix.Tests
             using (var rr = new EvnovexReadRows(dir + "/g.txt", "", true))
             {
                 Assert.Equal(new[] { "中文" }, Setup.Rows(rr.GetEnumerator));
+            }
+            // a pass left early, then a whole one, over a file with a BOM
+            var w = new EvnovexWriteLines(dir + "/bom.txt", false, "bom");
+            foreach (string r in new[] { "a,1", "b,2", "c,3" }) w.PutRow(r);
+            w.Close();
+            using (var csv = new EvnovexReadCsv(dir + "/bom.txt"))
+            using (var rr = new EvnovexReadRows(dir + "/bom.txt"))
+            {
+                foreach (var row in csv) break;
+                foreach (var row in rr) break;
+                Assert.Equal(new[] { "a", "b", "c" }, Setup.Rows(csv.GetEnumerator).Select(r => r[0]));
+                Assert.Equal(new[] { "a,1", "b,2", "c,3" }, Setup.Rows(rr.GetEnumerator));
             }
             var cat = new EvnovexCat(dir, "*.csv", "", true);
             var names = new List<string>();
@@ -185,7 +211,8 @@ namespace GardeTix.Tests
                 Assert.Null(ex.GetValue(9, 9));
                 Assert.Equal(1, ex.AddPage("csv"));
                 ex.ImportCsvs("q,w\n5,6");
-                Assert.Equal(new[] { "q,w", "5,6" }, ex.ToCsvs().Take(2));
+                ex.ImpotData(new[] { "7", "8" });
+                Assert.Equal(new[] { "q,w", "5,6", "7,8" }, ex.ToCsvs());
                 Assert.Equal(6d, ex.GetValue(2, 2));
                 Assert.Equal(-1, ex.SetPageNow(5));
                 ex.SetPageNow(0);
@@ -251,6 +278,8 @@ namespace GardeTix.Tests
                 + "        /// <summary>\n        /// 求和\n        /// </summary>\n        /// <param name=\"a\">甲</param>\n        /// <returns>和</returns>\n        public int Add(int a)\n        {\n            return a;\n        }\n    }\n}\n");
             File.WriteAllText(dir + "/Lib/Same.cs", "// 同一行的括号\nnamespace Demo.Text {\n    /// <summary>\n    /// 问候\n    /// </summary>\n    public class Hello {\n"
                 + "        /// <summary>\n        /// 打招呼\n        /// </summary>\n        public string Greet(string name) {\n            return name;\n        }\n    }\n}\n");
+            File.WriteAllText(dir + "/Lib/Shape.cs", "// 接口与派生类\nnamespace Demo.Shape\n{\n    /// <summary>\n    /// 形状\n    /// </summary>\n    public interface IShape\n    {\n    }\n"
+                + "    /// <summary>\n    /// 方块\n    /// </summary>\n    public class Box : IShape\n    {\n        /// <summary>\n        /// 面积\n        /// </summary>\n        public int Area()\n        {\n            return 1;\n        }\n    }\n}\n");
             EvnovexCSDoc.MakeAll(dir + "/Lib", dir + "/md", "演示");
             string same = File.ReadAllText(dir + "/md/Same.md");
             Assert.Contains("###方法名称: `Greet` ▕→ 打招呼", same);
@@ -259,6 +288,8 @@ namespace GardeTix.Tests
             string table = File.ReadAllText(dir + "/md/SubTitle.md");
             Assert.Contains("Demo.Text.Hello \t 方法名称: Greet", table);
             Assert.Contains("Demo.Own.Tool \t 方法名称: Add", table);
+            Assert.Contains("Demo.Shape.IShape \t 接口-1.名称: IShape", table);
+            Assert.Contains("Demo.Shape.Box \t 方法名称: Area", table);
             Assert.Contains("a : 甲", File.ReadAllText(dir + "/md/Own.md"));
             Assert.Contains("[同一行的括号", File.ReadAllText(dir + "/md/Lib.md"));
             Assert.True(File.Exists(dir + "/Lib/函数表.txt"));
