@@ -128,9 +128,9 @@ namespace GardeTix
             }
             else
             {
-                // Collections below the top level are printed by EvnovexEcho; at the top level
-                // they are printed through their fields and properties.
-                if (isIenum && dim > 1)
+                // Collections are printed by EvnovexEcho, their items as print_r does, at the top
+                // level too.
+                if (isIenum)
                 {
                     //如是数组
                     return EvnovexEcho((IEnumerable)obj, dim - 1);

@@ -44,8 +44,9 @@ namespace GardeTix {
                         doc.XmlResolver = null;
                         doc.LoadXml(o_str);
                         // The third argument (true) leaves out the root element, so its children
-                        // become the top-level properties.
-                        var jstr = JsonConvert.SerializeXmlNode(doc, Formatting.None, true);
+                        // become the top-level properties; a leading <?xml ...?> declaration is
+                        // not part of the root element.
+                        var jstr = JsonConvert.SerializeXmlNode(doc.DocumentElement, Formatting.None, true);
                         EvnovexPhp.print(jstr);
                         JData = JObject.Parse(jstr);
                     } else if (EvnovexString.is_ser(o_str)) {
@@ -61,7 +62,7 @@ namespace GardeTix {
                         JData["string"] = o_str;
                     }
                 } else if (obj is XmlDocument) {
-                    string xmlStr = JsonConvert.SerializeXmlNode(obj as XmlDocument, Formatting.None, true);
+                    string xmlStr = JsonConvert.SerializeXmlNode((obj as XmlDocument).DocumentElement, Formatting.None, true);
                     JData = JObject.Parse(xmlStr);
                 } else if (obj is Array) {
                     JData = JArray.FromObject(obj);

@@ -682,6 +682,9 @@ namespace GardeTix
             Stack kvs = new Stack();
             long len = 0;
 
+            // A JSON true/false, null or string is judged by the value it holds, not by its text.
+            if (data is JValue jv && (jv.Value == null || jv.Value is bool || jv.Value is string))
+                data = jv.Value;
             string val = null;
             // val stays null for strings, so is_int and is_numeric never match them and
             // numeric-looking strings stay strings.
@@ -823,7 +826,7 @@ namespace GardeTix
                     if (iIEnumerable1 == null && val1 != null)
                     {
                         // Field values are stringified only when not numeric, so numbers still
-                        // serialize as i or d. Properties are always stringified.
+                        // serialize as i or d. Properties are handled the same way.
                         val = val1.ToString();
                         if (!is_numeric(val))
                             val1 = val;
@@ -838,7 +841,7 @@ namespace GardeTix
                     var nam = field.Name;
                     var val1 = field.GetValue(data);
                     var iIEnumerable1 = val1 as IEnumerable;
-                    if (iIEnumerable1 == null && val1 != null)
+                    if (iIEnumerable1 == null && val1 != null && !is_numeric(val1.ToString()))
                     {
                         val1 = val1.ToString();
                     }

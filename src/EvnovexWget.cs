@@ -879,12 +879,12 @@ namespace GardeTix {
         /// <param name="colCount">一行至少有多少列，-1为不控制</param> 
         /// <returns></returns>
         public static string[][] GetTabData(string str, int colCount = -1) {
-            string[][] retMatch = EvnovexPhp.preg_match_all(@"/<tr[^>]*>(.+?)<\/tr>/is", str, true);
+            string[][] retMatch = EvnovexPhp.preg_match_all(@"/<tr[^>]*>(.*?)<\/tr>/is", str, true);
 
             var realRet = new List<string[]>();
             if (!EvnovexSys.EvnovexBool(retMatch)) return null;
             foreach (string tdStr in retMatch[1]) {
-                var liRes = EvnovexPhp.preg_match_all(@"/<td[^>]*>(.+?)<\/td>/is", tdStr, true);
+                var liRes = EvnovexPhp.preg_match_all(@"/<td[^>]*>(.*?)<\/td>/is", tdStr, true);
 
                 if (!EvnovexSys.EvnovexBool(liRes)) {
                     continue;

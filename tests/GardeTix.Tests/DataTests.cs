@@ -138,6 +138,8 @@ namespace GardeTix.Tests
             Assert.Equal("<r><a>1</a><b>2</b></r>", new EvnovexObject("{\"a\":1,\"b\":2}").ToXml("r").ToStr());
             Assert.Equal("<a>1</a>", new EvnovexObject("{\"a\":1}").ToXml().ToStr());
             Assert.Equal("1", (string)new EvnovexObject("<r><a>1</a></r>")["a"]);
+            Assert.Equal("中文", (string)new EvnovexObject("<?xml version=\"1.0\" encoding=\"utf-8\"?><root><name>中文</name></root>")["name"]);
+            Assert.Equal("PHP/Router.php", (string)new EvnovexObject(EvnovexPhp.ConfigE4x)["routePro"]);
             Assert.Equal("x", (string)new EvnovexObject("a:1:{s:1:\"k\";s:1:\"x\";}")["k"]);
             Assert.Equal(3, new EvnovexObject(new[] { 1, 2, 3 }).JData.Count());
             Assert.Equal("v", (string)new EvnovexObject(new { k = "v" })["k"]);
@@ -148,6 +150,12 @@ namespace GardeTix.Tests
             var back = new EvnovexObject();
             back.FromPhp_Serialize(ser);
             Assert.Equal("x", (string)back["k", 0]);
+            ser = new EvnovexObject("{\"ok\":true,\"no\":false,\"n\":null,\"zip\":\"007\",\"tel\":\"13800138000\"}").ToPhp_Serialize();
+            Assert.Equal("O:8:\"stdClass\":5:{s:2:\"ok\";b:1;s:2:\"no\";b:0;s:1:\"n\";N;s:3:\"zip\";s:3:\"007\";s:3:\"tel\";s:11:\"13800138000\";}", ser);
+            var typed = new EvnovexObject();
+            typed.FromPhp_Serialize(ser);
+            Assert.Equal("007", (string)typed["zip"]);
+            Assert.True((bool)typed["ok"]);
             back.FormPhpArray();
             Assert.Equal("x", (string)back["k", 0]);
             var nested = new EvnovexObject("{\"k\":[\"x\",\"y\"]}");

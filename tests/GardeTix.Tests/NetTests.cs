@@ -130,6 +130,8 @@ namespace GardeTix.Tests
             Assert.Equal(new[] { new[] { "a", "b" }, new[] { "1" } }, tab);
             Assert.Single(EvnovexWget.GetTabData("<tr><td>a</td><td>b</td></tr><tr><td>1</td></tr>", 2));
             Assert.Null(EvnovexWget.GetTabData("no table"));
+            tab = EvnovexWget.GetTabData("<tr></tr><tr><td>a</td><td></td><td>c</td></tr><tr><td></td><td>b</td></tr>");
+            Assert.Equal(new[] { new[] { "a", "", "c" }, new[] { "", "b" } }, tab);
             Assert.Equal("a%20b%2Fc", EvnovexWget.url_encode("a b/c"));
             Assert.Equal("a%20b/c", EvnovexWget.url_encode("a b/c", false));
             Assert.Equal("a=1%202&b=x", EvnovexWget.url_fds_encode("a=1 2&b=x"));

@@ -107,6 +107,7 @@ namespace GardeTix.Tests
             Assert.True(EvnovexString.is_json("[1]"));
             Assert.True(EvnovexString.is_xml("<a/>"));
             Assert.False(EvnovexString.is_ser("hello"));
+            Assert.Equal("O:8:\"stdClass\":2:{s:2:\"id\";i:5;s:4:\"name\";s:1:\"x\";}", EvnovexPhp.serialize(new { id = 5, name = "x" }));
         }
 
         [Fact]
@@ -142,6 +143,7 @@ namespace GardeTix.Tests
                 EvnovexPhp.print_r(new List<string> { "a", null });
                 EvnovexPhp.print_r(EvnovexPhp.unserialize("a:1:{i:0;N;}"));
                 EvnovexPhp.var_dump(new Uri("http://h/p"));
+                EvnovexPhp.var_dump(new List<int> { 4, 5 });
                 Assert.Equal("  5", EvnovexPhp.echo(5, -3));
             }
             finally
@@ -152,6 +154,8 @@ namespace GardeTix.Tests
             Assert.Contains("[0] => a", outText);
             Assert.Contains("[1] => \n", outText);
             Assert.Contains("[Host] => h", outText);
+            Assert.Contains("[1] => 5", outText);
+            Assert.DoesNotContain("[Capacity]", outText);
             Assert.EndsWith("  5", outText);
             Assert.Equal("x   \n", EvnovexPhp.print("x", 4, true));
             Assert.Contains("[k] => v", EvnovexIo.EvnovexEcho(new Dictionary<string, string> { { "k", "v" } }));
