@@ -833,10 +833,9 @@ namespace GardeTix
 					string[]? matchs3 = EvnovexPhp.arr_match(@"/(.+?)(?:\(|$)/", tmpval);
 					if(matchs3!=null) typelx = matchs3[1];
 					type = typelx;
-					if(noteArr!=null) 	nval = noteArr.ContainsKey(allitem) ? noteArr[allitem] : "";
 					// A note given in noteArr is used for its column, the _col name from defArr
 					// otherwise.
-					if(noteArr==null || !noteArr.ContainsKey(allitem)) nval = defArr[allitem];
+					nval = noteArr!=null && noteArr.ContainsKey(allitem) ? noteArr[allitem] : defArr[allitem];
 					emptynull = "";
 				}
 				fdSelArr.Add(allitem,"1");
