@@ -841,9 +841,11 @@ namespace GardeTix
                     var nam = field.Name;
                     var val1 = field.GetValue(data);
                     var iIEnumerable1 = val1 as IEnumerable;
-                    if (iIEnumerable1 == null && val1 != null && !is_numeric(val1.ToString()))
+                    if (iIEnumerable1 == null && val1 != null)
                     {
-                        val1 = val1.ToString();
+                        val = val1.ToString();
+                        if (!is_numeric(val))
+                            val1 = val;
                     }
 
                     obs.Add(nam, val1);
