@@ -321,7 +321,7 @@ namespace GardeTix
             foreach(string itm in tabnames)
             {
                 xml += "    <" + itm + ">\n";
-                Dictionary<string, string> ar = SqlRow("select TABLE_COMMENT, DATE_FORMAT(update_time,'%Y-%m-%d %H:%i:%s') as UPDATE_TIME,TABLE_ROWS from information_schema.tables where table_name='" + EscapeValue(itm) + "'");
+                Dictionary<string, string> ar = SqlRow("select TABLE_COMMENT, DATE_FORMAT(update_time,'%Y-%m-%d %H:%i:%s') as UPDATE_TIME,TABLE_ROWS from information_schema.tables where table_schema = '" + EscapeValue(ConnSTR.Database) + "' and table_name='" + EscapeValue(itm) + "'");
                 xml += "        <tabName>" + ar["TABLE_COMMENT"] + "</tabName>\n";
                 xml += "        <upTime>" + ar["UPDATE_TIME"] + "</upTime>\n";
                 xml += "        <rowSum>" + ar["TABLE_ROWS"] + "</rowSum>\n";
@@ -343,7 +343,7 @@ namespace GardeTix
                 string colLock = "0";
                 string colSelect = "1";
                 string colEdit = "0";
-                string q = "select * from information_schema.columns where table_name in (" + tnamesIn + ") and column_name='" + EscapeValue(fd0) + "' ";
+                string q = "select * from information_schema.columns where table_schema = '" + EscapeValue(ConnSTR.Database) + "' and table_name in (" + tnamesIn + ") and column_name='" + EscapeValue(fd0) + "' ";
                 var ars = SqlRow(q);
                 if (ars != null)    //说明是默认列 实际存在的字段
                 {
@@ -598,7 +598,7 @@ namespace GardeTix
             Dictionary<string, string> head = new Dictionary<string, string>();
             if (!EvnovexSys.EvnovexBool(refarm)) refarm = "kn";
             string dbName1 = ConnSTR.Database;
-            string sql = "select * from information_schema.COLUMNS where table_schema = '" + EscapeValue(dbName1) +"' and table_name  in (" + tableName + ") order by ORDINAL_POSITION";
+            string sql = "select * from information_schema.COLUMNS where table_schema = '" + EscapeValue(dbName1) +"' and table_name  in (" + tableName + ") order by field(table_name, " + tableName + "), ORDINAL_POSITION";
             var rows1 = SqlRows(sql);
             foreach (Dictionary<string, string> row in rows1)
             {
@@ -647,7 +647,7 @@ namespace GardeTix
                         var = COLUMN_COMMENT;
                         break;
                 }
-                head.Add(COLUMN_NAME, var);
+                head.TryAdd(COLUMN_NAME, var);
             }
             return head;
         }

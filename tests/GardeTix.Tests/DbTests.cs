@@ -208,6 +208,19 @@ namespace GardeTix.Tests
                 db.SqlExe("create table gt_sales_order (sid int primary key, amount int)");
                 Assert.Equal(new[] { "gt_sales_order" }, db.SelectParse("select sid, amount from gt_sales_order")["tabnames"]);
                 Assert.Equal(new[] { "id", "name", "qty", "sid", "amount" }, db.SelectParse("select * from gt_item, gt_sales_order")["fdnames"]);
+                db.SqlExe("drop table if exists gt_pm");
+                db.SqlExe("create table gt_pm (id int comment '人号', name varchar(20) comment '姓名', city varchar(20)) comment '人'");
+                db.SqlExe("drop table if exists gt_pn");
+                db.SqlExe("create table gt_pn (id int comment '电话号', tel varchar(20))");
+                var both = db.GetHead("gt_pm,gt_pn");
+                Assert.Equal(new[] { "id", "name", "city", "tel" }, both.Keys);
+                Assert.Equal("人号", both["id"]);
+                db.SqlExe("drop table if exists gardetix_other.gt_pm");
+                db.SqlExe("create table gardetix_other.gt_pm (name varchar(99) comment '别处', extra int comment '外') comment '别表'");
+                var pm = new EvnovexE4xMxml(db.SqlMxml("select id, name as extra from gt_pm"));
+                Assert.Equal("", pm.FindMxml_headAttr("extra", "note"));
+                Assert.Equal("", pm.FindMxml_headAttr("extra", "type"));
+                Assert.Equal("人", pm.GetXml("..gt_pm.tabName"));
 
                 var tran = db.DbBegin();
                 db.SqlExe("insert into gt_item(name) values('gone')");
