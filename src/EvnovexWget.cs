@@ -984,15 +984,18 @@ namespace GardeTix {
                 isfileok = wget.DownloadFile(save_filename, "", poststr);
                 if (isfileok == null) return null;
                 string file_ext = Path.GetExtension(isfileok);
+                //服务器给的后缀是系统的可执行类型(PATHEXT)时不用, 免得下载的内容被当成程序运行
+                if (file_ext != "" && (";" + Environment.GetEnvironmentVariable("PATHEXT") + ";").ToLower().Contains(";" + file_ext.ToLower() + ";")) file_ext = ".tmp";
                 string new_isfileok = tempfloder + @"\file" + file_ext;
                 File.Copy(save_filename, new_isfileok, true);
 
-                Process.Start(new_isfileok);
+                //交给桌面按后缀关联的程序打开, 不把文件本身当程序启动
+                Process.Start(new ProcessStartInfo(new_isfileok) { UseShellExecute = true });
                 return new_isfileok;
             }
             else {
                 if (File.Exists(url)) {
-                    Process.Start(url);
+                    Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
                     return "ok!";
                 }
                 else

@@ -34,12 +34,11 @@ namespace GardeTix
         public static Image byteArrayToImage( byte[] byteArrayIn )
         {
             if ( byteArrayIn == null ) return null;
-            using ( MemoryStream ms = new MemoryStream( byteArrayIn ) )
-            {
-                Image returnImage = Image.FromStream( ms );//转化为Image图片
-                ms.Flush();
-                return returnImage;//返回
-            }
+            // Image 在用期间还要读它的来源流, 所以不关闭这个内存流
+            MemoryStream ms = new MemoryStream( byteArrayIn );
+            Image returnImage = Image.FromStream( ms );//转化为Image图片
+            ms.Flush();
+            return returnImage;//返回
         }
 
         #endregion
@@ -56,7 +55,9 @@ namespace GardeTix
             try
             {
                 stream = new MemoryStream( Bytes );
-                Bitmap ImgBitmap = new Bitmap( new Bitmap( stream ) );
+                Bitmap ImgBitmap;
+                using ( Bitmap srcBitmap = new Bitmap( stream ) )
+                    ImgBitmap = new Bitmap( srcBitmap );
                 return ImgBitmap;
             }
             catch ( ArgumentNullException ex )

@@ -137,7 +137,14 @@ namespace GardeTix
         public event EventHandler<EvnovexEventArgs1<string>> EvnovexCompleteEHandler;
         public async void EVNOVEX_GetRoutePhpAsync( EventHandler<EvnovexEventArgs1<string>> cb , params string[] parms )
         {
-            var ret = await EVNOVEX_GetRoutePhpAsync( parms );
+            string ret = null;
+            // 网络出错或超时时回调得到 null, 同返回码出错时一样; 异常不能从 async void 抛给调用者
+            try
+            {
+                ret = await EVNOVEX_GetRoutePhpAsync( parms );
+            }
+            catch ( HttpRequestException ) { }
+            catch ( TaskCanceledException ) { }
             EvnovexCompleteEHandler = cb;
             EvnovexCompleteEHandler( this, new EvnovexEventArgs1<string>( ret ) );
         }
@@ -166,8 +173,8 @@ namespace GardeTix
             // 参数---------
             Array.Copy( parms, 1, paramsArr, 0, parms.Length - 1 );
             byte[] byteArray = EvnovexNet.ToRoutePhp_PostWeb( fuc, paramsArr );
-            Headers.Add( "Content-Type", "application/x-www-form-urlencoded" );
-            Headers.Add( "ContentLength", byteArray.Length.ToString() );
+            Headers[ "Content-Type" ] = "application/x-www-form-urlencoded";
+            Headers[ "ContentLength" ] = byteArray.Length.ToString();
             byte[] respArr = UploadData( EvnovexNet.PhpPro, "POST", byteArray );
             var txt = System.Text.Encoding.UTF8.GetString( respArr );
             return txt;

@@ -128,6 +128,12 @@ namespace GardeTix.Tests
                 http.EVNOVEX_GetRoutePhpAsync((s, e) => done.SetResult(e.data), Call, arg);
                 AssertRows(await done.Task);
             }
+            using (var down = new EvnovexHttp("http://127.0.0.1:9"))
+            {
+                var failed = new TaskCompletionSource<string>();
+                down.EVNOVEX_GetRoutePhpAsync((s, e) => failed.SetResult(e.data), Call, arg);
+                Assert.Null(await failed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            }
             using (var web = new EvnovexWeb("http://127.0.0.1:8099"))
             {
                 AssertRows(web.EVNOVEX_GetRoutePhp(Call, arg));
