@@ -7,7 +7,7 @@ namespace GardeTix {
         /// </summary>
         public static string FormatCreateTabSql(string sql) {
             string s = "";
-            s = EvnovexPhp.preg_replace(@"\s*\n\s*", "",    sql); //去新行
+            s = EvnovexPhp.preg_replace(@"\s*\n\s*", " ",    sql); //去新行, 换成空格免得两词连在一起
             s = EvnovexPhp.preg_replace(@"\s+", " ", s);   //去多余空格
             s = EvnovexPhp.preg_replace(@"\s*,\s*", ",", s);   //去掉逗号前后空格
             s = EvnovexPhp.preg_replace(@"\(\s*", "(", s);   //去掉括号左侧空格

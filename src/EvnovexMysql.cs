@@ -233,7 +233,7 @@ namespace GardeTix
                     string name = reader.GetName(i);
                     object value = reader.GetValue(i);
                     string valueStr = value == null ? "" : value.ToString();
-                    arr.Add(name, valueStr);
+                    arr.TryAdd(name, valueStr); // 同名列(如联表)取第一个
                 }
                 NowRowsCount = 1;
                 return false;
@@ -263,7 +263,7 @@ namespace GardeTix
                     string name = reader.GetName(i);
                     object value = reader.GetValue(i);
                     string valueStr = value == null ? "" : value.ToString();
-                    itm.Add(name, valueStr);
+                    itm.TryAdd(name, valueStr); // 同名列(如联表)取第一个
                 }
                 ls.Add(itm);
                 return true;
@@ -322,9 +322,10 @@ namespace GardeTix
             {
                 xml += "    <" + itm + ">\n";
                 Dictionary<string, string> ar = SqlRow("select TABLE_COMMENT, DATE_FORMAT(update_time,'%Y-%m-%d %H:%i:%s') as UPDATE_TIME,TABLE_ROWS from information_schema.tables where table_schema = '" + EscapeValue(ConnSTR.Database) + "' and table_name='" + EscapeValue(itm) + "'");
-                xml += "        <tabName>" + ar["TABLE_COMMENT"] + "</tabName>\n";
-                xml += "        <upTime>" + ar["UPDATE_TIME"] + "</upTime>\n";
-                xml += "        <rowSum>" + ar["TABLE_ROWS"] + "</rowSum>\n";
+                //不是本库的表(如别的库或子查询名)时没有这些信息, 留空
+                xml += "        <tabName>" + EvnovexE4x.ToXmlValue(ar?["TABLE_COMMENT"], false) + "</tabName>\n";
+                xml += "        <upTime>" + ar?["UPDATE_TIME"] + "</upTime>\n";
+                xml += "        <rowSum>" + ar?["TABLE_ROWS"] + "</rowSum>\n";
                 xml += "    </" + itm + ">\n";
             }
             xml += "  </tabinfo>\n";
@@ -354,7 +355,7 @@ namespace GardeTix
                     defVal = ars["COLUMN_DEFAULT"];
                 }
                 //当成 虚拟列  或别名
-                okfields.Add(fd0, "1");
+                if (!okfields.TryAdd(fd0, "1")) continue;  //同名列(如 select * 联表)只取一次
                 if (EvnovexPhp.substr(colNote, 0, 1) == ";")  //　; 开头说明不能显示
                 {
                     okfields.Remove(fd0);
@@ -376,7 +377,7 @@ namespace GardeTix
                 {
                     colNote = mxx[1];
                 }
-                col_html += "        <" + fd0 + "  note=\"" + colNote + "\"  type=\"" + colType + "\" length=\"" + charLen + "\" tsql=\"" + colShowType +  "\" edit=\"" + colEdit + "\" select=\"" + colSelect + "\" lock=\"" + colLock + "\" />\n";
+                col_html += "        <" + fd0 + "  note=\"" + System.Security.SecurityElement.Escape(colNote) + "\"  type=\"" + colType + "\" length=\"" + charLen + "\" tsql=\"" + colShowType +  "\" edit=\"" + colEdit + "\" select=\"" + colSelect + "\" lock=\"" + colLock + "\" />\n";
             }
             head_html = col_html;
             xml += "    <col>\n";
@@ -493,6 +494,7 @@ namespace GardeTix
                 ToErr("upset()主关键字缺失");
                 return 0;
             }
+            bool isNewKey = false;
             if (keys[0].StartsWith("@"))
             {   //判断最后一次插入的记录,主要为下面的插入提供数据
                 keys[0] = keys[0].Substring(1);
@@ -500,6 +502,7 @@ namespace GardeTix
                 if (!row.ContainsKey(k))
                 {
                     row[k] = GetAutoKey(tabName);     // 指定主键自动增长值;
+                    isNewKey = true;
                 }
             }
             string forR = "";
@@ -520,7 +523,7 @@ namespace GardeTix
             string relsql = "select count(*) from " + QuoteIdentifier(tabName) + " " + where;
             rd = long.Parse(SqlCol(relsql));
             if (rd > 1) return 0;
-            if (rd == 1) //说明是更新
+            if (rd == 1 && !isNewKey) //说明是更新 (自动生成的主键只插入, 不去改已有的记录)
             {
                 act = -1;
             }
@@ -657,7 +660,7 @@ namespace GardeTix
         /// <returns></returns>
         public void ToGbk()
         {
-            SqlCol("set names gbk");
+            SqlExe("set names gbk");
         }
         /// <summary>
         /// 将当前的列变成utf8格式
@@ -665,7 +668,7 @@ namespace GardeTix
         /// <returns></returns>
         public void ToUtf8()
         {
-            SqlCol("set names utf8");
+            SqlExe("set names utf8");
         }
         public string GetTabUpdatetime(string tableName, string dbName = null)
         { //获取本表更新时间

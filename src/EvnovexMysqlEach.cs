@@ -36,9 +36,9 @@ namespace GardeTix
                         // Database NULL arrives as DBNull and turns into an empty string through
                         // ToString.
                         var v = (reader.GetValue(i) == null) ? ("") : (reader.GetValue(i).ToString());
-                        // Add throws if two columns share a name, such as in a join without
-                        // aliases.
-                        arr.Add(field, v);
+                        // Where two columns share a name, such as in a join without aliases,
+                        // the first one is kept.
+                        arr.TryAdd(field, v);
                     }
                     yield return arr;
                 }

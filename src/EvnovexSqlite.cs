@@ -274,9 +274,9 @@ namespace GardeTix
 					string k = reader.GetName(i);
 					Object obj = reader.GetValue(i);		
 					string v = obj==null ? "": obj.ToString();
-					// Add throws on duplicate keys, so two result columns with the same name (for
-					// example from a join without aliases) make this fail.
-					arr.Add(k, v);
+					// Where two result columns share a name (for example from a join without
+					// aliases), the first one is kept.
+					arr.TryAdd(k, v);
 				}  
 				NowRowsCount = 1;
 				// Stopping after the first row means only row one is read, whatever the query
@@ -316,7 +316,7 @@ namespace GardeTix
 					string k = reader.GetName(i);
 					Object obj = reader.GetValue(i);
 					string v = obj==null ? "" : obj.ToString();
-					arr.Add(k, v);
+					arr.TryAdd(k, v); // 同名列(如联表)取第一个
 				}			
 				
 				ls.Add(arr);
@@ -438,7 +438,7 @@ namespace GardeTix
 								string k = reader.GetName(i);
 								Object obj = reader.GetValue(i);	
 								string v = obj==null ? "" : obj.ToString();
-								arr.Add(k, v);
+								arr.TryAdd(k, v); // 同名列(如联表)取第一个
 							}  
 							yield return arr;
 						}
@@ -577,6 +577,7 @@ namespace GardeTix
 			
 
 			
+			bool isNewKey = false;
 			if(kstrs[0].StartsWith("@")) {
 				// 如果是自动增量主键则需要处理
 				kstrs[0] = kstrs[0].Substring(1);
@@ -592,6 +593,7 @@ namespace GardeTix
 						kval++;
 					}
 					arr[kstr] = kval.ToString();
+					isNewKey = true;
 				}	
 			}		
 			
@@ -617,8 +619,8 @@ namespace GardeTix
 			// writes nothing.
 			rtype = int.Parse(this.SqlCol(sql));
 			if(rtype>1) return 0;
-			if(rtype==1) {
-				rtype = -1;	// 更改
+			if(rtype==1 && !isNewKey) {
+				rtype = -1;	// 更改 (自动生成的主键只插入, 不去改已有的记录)
 			} else {
 				rtype = +1; // 插入
 			}
@@ -793,7 +795,7 @@ namespace GardeTix
 				string tname = "";
 				if(ExistsTable("_tab")) tname = this.SqlCol("select tabName from _tab where tabCode='"+tabname?.Replace("'", "''")+"'");
 				sqlxml = sqlxml + "    <"+tabname+">\n";
-				sqlxml = sqlxml + "        <tabName>"+tname+"</tabName>\n";
+				sqlxml = sqlxml + "        <tabName>"+EvnovexE4x.ToXmlValue(tname, false)+"</tabName>\n";
 				sqlxml += 	"        <upTime></upTime>\n"+
 							"        <rowSum></rowSum>\n";
 				
@@ -838,7 +840,7 @@ namespace GardeTix
 					nval = noteArr!=null && noteArr.ContainsKey(allitem) ? noteArr[allitem] : defArr[allitem];
 					emptynull = "";
 				}
-				fdSelArr.Add(allitem,"1");
+				if(!fdSelArr.TryAdd(allitem,"1")) continue; // 同名列(如 select * 联表)只取一次
 				// A note starting with ';' hides the column: it is dropped from thead and tbody
 				// and not counted in col_count.
 				if(EvnovexPhp.substr(nval,0,1)==";") {
@@ -860,7 +862,7 @@ namespace GardeTix
 					nval = marr[1];
 				}
 
-				tx += "        <"+allitem+"  note=\""+nval+"\"  type=\""+type+"\" length=\""+length+"\" tsql=\""+tsql+"\" edit=\""+edit+"\" select=\""+select+"\" lock=\""+lock1+"\" />\n";
+				tx += "        <"+allitem+"  note=\""+System.Security.SecurityElement.Escape(nval)+"\"  type=\""+type+"\" length=\""+length+"\" tsql=\""+tsql+"\" edit=\""+edit+"\" select=\""+select+"\" lock=\""+lock1+"\" />\n";
 			}
 			ax += tx;
 			sqlxml +=  "\n"+
@@ -878,7 +880,8 @@ namespace GardeTix
 					var k1 = it.Key;
 					var v1 = EvnovexE4x.ToXmlValue(it.Value);
 					// Only columns kept in fdSelArr are written; the values are escaped by
-					// ToXmlValue, while tag names and attributes are written unescaped.
+					// ToXmlValue, as the notes and table names above are, while tag names are
+					// written as they are.
 					if(fdSelArr.ContainsKey(k1)) cols = cols + "        <"+k1+">" + v1 + "</"+k1+">\n";
 				}
 				

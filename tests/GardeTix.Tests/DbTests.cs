@@ -103,6 +103,7 @@ namespace GardeTix.Tests
                 Assert.Equal(-1, db.SqlUpsert("goods", "code=C3,title=''"));
                 Assert.Equal("", db.SqlCol("select title from goods where code='C3'"));
                 Assert.Equal(1, db.SqlUpsert("item", "code=C3,label=蓝"));
+                Assert.True(db.WriteColNote("item", "label=a<b"));
                 Assert.Equal(1, db.SqlUpsert("p", "name=bob,city=x"));
 
                 Assert.True(db.WriteColNote("p", "name=姓名,city=;隐藏"));
@@ -118,6 +119,12 @@ namespace GardeTix.Tests
                 mxml = new EvnovexE4xMxml(db.SqlMxml("select title, label from goods, item where goods.code = item.code"));
                 Assert.Equal("蓝", mxml.FindMxml_FieldValue("title", "", "label"));
                 Assert.Equal("40", mxml.FindMxml_headAttr("title", "length"));
+                Assert.Equal("a<b", mxml.FindMxml_headAttr("label", "note"));
+                db.SqlExe("insert into first values ('C3', 'one')");
+                db.SqlExe("insert into last values ('two', 'C3')");
+                mxml = new EvnovexE4xMxml(db.SqlMxml("select * from first, last"));
+                Assert.Equal(new[] { "code", "name" }, mxml.FindMxml_headFieldNames());
+                Assert.Equal("one", mxml.FindMxml_FieldValue("code", "C3", "name"));
 
                 Assert.Equal(new[] { "sales_order" }, db.SelectParse("select sid, amount from sales_order")["tabnames"]);
                 Assert.Equal("0", new EvnovexE4xMxml(db.SqlMxml("select sid, amount from sales_order")).GetXml("..row_count"));
@@ -155,6 +162,7 @@ namespace GardeTix.Tests
         {
             Assert.Equal("create table t(\n    a int,\n    b text\n)", EvnovexDb.FormatCreateTabSql("create table t(a int,b text)"));
             Assert.Equal("create table t(\n    a numeric(10,2),\n    b text\n)", EvnovexDb.FormatCreateTabSql("create table t( a numeric(10,\n 2) ,\n b  text )"));
+            Assert.Equal("create table t(\n    a int primary key,\n    b text\n)", EvnovexDb.FormatCreateTabSql("create table t(a int\nprimary key,b text)"));
         }
 
         // job 25
@@ -164,6 +172,10 @@ namespace GardeTix.Tests
             using (var db = new EvnovexMysql(Setup.MysqlConn))
             {
                 Assert.Equal("gardetix_test", db.ConnSTR.Database);
+                db.ToGbk();
+                Assert.Equal("gbk", db.SqlCol("select @@character_set_client"));
+                db.ToUtf8();
+                Assert.StartsWith("utf8", db.SqlCol("select @@character_set_client"));
                 db.SqlExe("drop table if exists gt_item");
                 db.SqlExe("create table gt_item (id int not null auto_increment primary key comment '编号', name varchar(50) not null default '' comment '名称:全名',"
                     + " qty int comment ';隐藏', key idx_name (name)) comment='物品'");
@@ -211,16 +223,25 @@ namespace GardeTix.Tests
                 db.SqlExe("drop table if exists gt_pm");
                 db.SqlExe("create table gt_pm (id int comment '人号', name varchar(20) comment '姓名', city varchar(20)) comment '人'");
                 db.SqlExe("drop table if exists gt_pn");
-                db.SqlExe("create table gt_pn (id int comment '电话号', tel varchar(20))");
+                db.SqlExe("create table gt_pn (id int comment '电话号', tel varchar(20) comment '电话 & \"传真\"') comment 'a<b'");
                 var both = db.GetHead("gt_pm,gt_pn");
                 Assert.Equal(new[] { "id", "name", "city", "tel" }, both.Keys);
                 Assert.Equal("人号", both["id"]);
+                db.SqlExe("insert into gt_pm values (1, 'ann', 'x')");
+                db.SqlExe("insert into gt_pn values (1, '555')");
+                Assert.Equal("555", db.SqlRows("select * from gt_pm, gt_pn")[0]["tel"]);
+                var joined = new EvnovexE4xMxml(db.SqlMxml("select * from gt_pm, gt_pn"));
+                Assert.Equal(new[] { "id", "name", "city", "tel" }, joined.FindMxml_headFieldNames());
+                Assert.Equal("555", joined.FindMxml_FieldValue("name", "ann", "tel"));
+                Assert.Equal("电话 & \"传真\"", joined.FindMxml_headAttr("tel", "note"));
+                Assert.Equal("a<b", joined.GetXml("..gt_pn.tabName"));
                 db.SqlExe("drop table if exists gardetix_other.gt_pm");
                 db.SqlExe("create table gardetix_other.gt_pm (name varchar(99) comment '别处', extra int comment '外') comment '别表'");
                 var pm = new EvnovexE4xMxml(db.SqlMxml("select id, name as extra from gt_pm"));
                 Assert.Equal("", pm.FindMxml_headAttr("extra", "note"));
                 Assert.Equal("", pm.FindMxml_headAttr("extra", "type"));
                 Assert.Equal("人", pm.GetXml("..gt_pm.tabName"));
+                Assert.Equal("0", new EvnovexE4xMxml(db.SqlMxml("select name from gardetix_other.gt_pm")).GetXml("..row_count"));
 
                 var tran = db.DbBegin();
                 db.SqlExe("insert into gt_item(name) values('gone')");
