@@ -91,9 +91,9 @@ namespace GardeTix
                     {
                         if (String.IsNullOrEmpty(strUnZipPath))
                         {
-                            // An empty target takes everything before the first dot of the zip
-                            // path, so "a.b/c.zip" gives "a", not "a.b/c".
-                            strUnZipPath = strZipPath.Split('.').First();
+                            // An empty target is the zip path without its extension, so
+                            // "a.b/c.zip" gives "a.b/c".
+                            strUnZipPath = Path.ChangeExtension(strZipPath, null);
                         }
                         // Entries whose full path would land outside the target folder, e.g. a
                         // name with "../", are skipped without error, and extraction goes on with
@@ -357,7 +357,7 @@ namespace GardeTix
             try
             {
                 // 解压主体开始
-                ZipInputStream s = new ZipInputStream(File.OpenRead(zipFilePath));
+                using ZipInputStream s = new ZipInputStream(File.OpenRead(zipFilePath));
                 // 密钥
                 if (pass != null) s.Password = pass;
 
@@ -417,17 +417,20 @@ namespace GardeTix
 
                         int size = 2048;
                         byte[] data = new byte[2048];
-                        //解压写到文件
-                        while (true)
+                        //解压写到文件, 读出错时也关掉文件
+                        using (streamWriter)
                         {
-                            size = s.Read(data, 0, data.Length);
-                            if (size > 0)
+                            while (true)
                             {
-                                streamWriter.Write(data, 0, size);
-                            }
-                            else
-                            {
-                                break;
+                                size = s.Read(data, 0, data.Length);
+                                if (size > 0)
+                                {
+                                    streamWriter.Write(data, 0, size);
+                                }
+                                else
+                                {
+                                    break;
+                                }
                             }
                         }
                         streamWriter.Close();
@@ -664,7 +667,7 @@ namespace GardeTix
             }
             try
             {
-                ZipOutputStream s = new ZipOutputStream(File.Create(strZip));
+                using ZipOutputStream s = new ZipOutputStream(File.Create(strZip));
                 if (pass != null) s.Password = pass;
                 s.SetLevel(6);
 
@@ -973,7 +976,7 @@ namespace GardeTix
 			foreach (string file in Files)
 			{
 				NowFileName = file;
-				StreamReader reader = new StreamReader(file, encd);
+				using StreamReader reader = new StreamReader(file, encd);
 				long count = 0;
 				//扫描一个文件的行
 				while ((RowTxt = reader.ReadLine()) != null)
@@ -998,7 +1001,7 @@ namespace GardeTix
 				}
 				reader.Close();
 				// RowsCount counts only yielded rows plus each header, and it builds up across
-				// enumerations. A file left by breaking out early is not closed and not counted.
+				// enumerations. A file left by breaking out early is closed but not counted.
 				RowsCount += count;
 			}
 		}
@@ -1206,6 +1209,7 @@ namespace GardeTix
 			process.StartInfo.RedirectStandardError = true;
 			process.StartInfo.CreateNoWindow = true;
 			process.Start();
+			process.BeginErrorReadLine();//错误输出要读走, 否则写满管道后命令卡住
 			process.StandardInput.WriteLine(cmd);
 			//发送exit 让shell结束
 			process.StandardInput.WriteLine(@"exit");

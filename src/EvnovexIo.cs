@@ -91,7 +91,7 @@ namespace GardeTix
             // A string is split as CSV first, so each field gets quoted rather than each
             // character.
             if (csv is string)
-                csv = Csv2List((string)csv);
+                csv = Csv2List((string)csv) ?? new List<string>();
             var newlist = new List<string>();
             foreach (var item in csv)
             {
@@ -644,9 +644,9 @@ namespace GardeTix
 
             #region 区分utf8,gbk
             var bs = EvnovexIo.GetSBytes(stream);
-            // The bytes read above are not used; the stream is rewound so the reader below can
-            // read it again, which needs a seekable stream.
-            stream.Seek(0, SeekOrigin.Begin);//重定位置
+            // The reader below reads the bytes taken above, so an unseekable stream (network,
+            // gzip) that has already been read to its end works too.
+            stream = new MemoryStream(bs);//读出的字节
 
             #endregion              
             string str = "";

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Xml;
@@ -23,6 +24,7 @@ namespace GardeTix.Tests
             Assert.Equal(new List<string> { "a", "b", "" }, EvnovexIo.Csv2List("a,b,"));
             Assert.Null(EvnovexIo.Csv2List(""));
             Assert.Equal("'a','it\\'s'", EvnovexIo.CsvAddQuote("a,it's"));
+            Assert.Equal("", EvnovexIo.CsvAddQuote(""));
             Assert.Equal("x", EvnovexIo.TrimYH("'x`"));
             Assert.Equal("x", EvnovexIo.TrimYH("[x]", "[]"));
             Assert.Equal("a\nb", EvnovexIo.LtrimRows("  a\n\n   b"));
@@ -67,6 +69,10 @@ namespace GardeTix.Tests
             ms.Position = 3;
             Assert.Equal(Encoding.UTF8.GetBytes("流 text"), EvnovexIo.GetSBytes(ms));
             Assert.Equal("流 text", EvnovexIo.Stream2String(ms));
+            var gz = new MemoryStream();
+            using (var zip = new GZipStream(gz, CompressionMode.Compress, true)) zip.Write(Encoding.UTF8.GetBytes("流 text"));
+            gz.Position = 0;
+            Assert.Equal("流 text", EvnovexIo.Stream2String(new GZipStream(gz, CompressionMode.Decompress)));
             Assert.Equal(new byte[] { 1, 2, 3 }, EvnovexIo.CatBytes(new byte[] { 1 }, new byte[] { 2, 3 }));
             int[] ten = Enumerable.Range(0, 10).ToArray();
             Assert.Equal(new[] { 2, 3, 4, 5, 6 }, EvnovexIo.SubList(ten, 2, -3));

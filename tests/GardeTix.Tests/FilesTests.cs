@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace GardeTix.Tests
@@ -186,6 +187,8 @@ namespace GardeTix.Tests
             var rows = Setup.Rows(new EvnovexReadShell("printf 'a1\\n\\nb2\\na3\\n'").GetEnumerator);
             Assert.Equal(new[] { "a1", "b2", "a3" }, rows);
             Assert.Equal(new[] { "a1", "a3" }, Setup.Rows(new EvnovexReadShell("printf 'a1\\nb2\\na3\\n'", "^a").GetEnumerator));
+            var flood = Task.Run(() => Setup.Rows(new EvnovexReadShell("head -c 300000 /dev/zero | tr '\\0' e >&2; echo done").GetEnumerator));
+            Assert.Equal(new[] { "done" }, flood.WaitAsync(TimeSpan.FromSeconds(20)).Result);
         }
 
         // job 32
