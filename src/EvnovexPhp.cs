@@ -550,10 +550,10 @@ namespace GardeTix
                 return System.IO.Directory.GetCurrentDirectory();
             else if (wk == "scr")
             {
-                // CodeBase is a URI, so the text up to the first ':' (the scheme) is dropped.
-                var xuhao = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
-                var idx1 = xuhao.IndexOf(':');
-                return xuhao.Substring(idx1 + 1);
+                // CodeBase is a URI; its local path is the file path, with a Windows drive letter
+                // and no scheme.
+                var xuhao = Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
+                return xuhao;
             }
             else
                 return "";
@@ -601,6 +601,10 @@ namespace GardeTix
                     len1 = 0;
                 return str.Substring(s1, len1);
             }
+
+            //负的起点超出长度时从头开始(同 PHP)
+            if (start < -len)
+                start = -len;
 
             // Negative start with positive width never reads past the end: the length is capped at
             // |start|.
@@ -651,6 +655,8 @@ namespace GardeTix
             // The length check comes first so decimal.Parse never sees an oversized string; the
             // range checks then keep the value inside Int64.
             if (str.Length > Int64.MaxValue.ToString().Length)
+                return false;
+            if (!decimal.TryParse(str, out _))  //"-" "+" 之类没有数字的
                 return false;
             if (decimal.Parse(str) > Int64.MaxValue)
                 return false;
@@ -927,7 +933,9 @@ namespace GardeTix
                     kvs.Push(data.IndexOf(";", C));
                     j = C + 2;
                     C = (int)kvs.Peek() + 1;
-                    val = Int32.Parse(data.Substring(j, (int)kvs.Peek() - j));
+                    // serialize 对 long 也写 i:, 超出 Int32 的整数取 Int64
+                    long ival = Int64.Parse(data.Substring(j, (int)kvs.Peek() - j));
+                    val = (ival >= Int32.MinValue && ival <= Int32.MaxValue) ? (object)(int)ival : ival;
                     break;
                 case 'd':
                     kvs.Push(data.IndexOf(";", C));

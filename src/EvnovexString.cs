@@ -27,8 +27,8 @@ namespace GardeTix
             string t = str.Trim();
             if (string.IsNullOrEmpty(t)) return false;
             if (t == @"i:0;" || t == @"N;" || EvnovexPhp.substr(t, 0, 15) == @"O:8:""stdClass"":") return true;
-            if (EvnovexPhp.preg_match("/^a:\\d+:\\{.+\\}$/", t)) return true;
-            if (EvnovexPhp.preg_match("/^(i:|s:|d:|i:)\\d+.+;$/", t)) return true;
+            if (EvnovexPhp.preg_match("/^a:\\d+:\\{.*\\}$/s", t)) return true;
+            if (EvnovexPhp.preg_match("/^(i:|s:|d:|i:)\\d+.*;$/s", t)) return true;
             if (EvnovexPhp.preg_match("/^b:\\d+;$/", t)) return true;
             return false;
         }

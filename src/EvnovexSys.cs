@@ -96,9 +96,12 @@ namespace GardeTix
             p.StartInfo.RedirectStandardError = true;
             p.StartInfo.CreateNoWindow = true;
             p.Start();
+            p.BeginErrorReadLine();//错误输出要读走, 否则写满管道后命令卡住
             p.StandardInput.WriteLine(cmd);//命令都输入到标准输入流里
             p.StandardInput.WriteLine("exit");//命令都输入到标准输入流里
             string result = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            p.Close();
             if (!OsIsUnix())
             {//windows系统
                 result = EvnovexPhp.preg_replace("/^Mic[^\\n]+\\n[^\\n]+\\n[^\\n]+\\n[^\\n]+\\n/", "", result);
@@ -333,8 +336,8 @@ namespace GardeTix
                 if (Ip.StartsWith("http"))
                 {
                     WebRequest req = WebRequest.Create(Ip);
-                    HttpWebResponse res = (HttpWebResponse)req.GetResponse();
-                    if (Convert.ToInt32(res.StatusCode) == 200) return true;//存在返回
+                    using (HttpWebResponse res = (HttpWebResponse)req.GetResponse())
+                        if (Convert.ToInt32(res.StatusCode) == 200) return true;//存在返回
                     Uri uri = new Uri(Ip);
                     Ip = uri.Host;
                 }

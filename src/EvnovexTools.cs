@@ -228,7 +228,7 @@ namespace GardeTix
             fs1.Close();//关掉句柄
             if (fileSByte[0] == 35)
             {//已经编码过了的
-                if (oFile != null) File.Copy(sFile, oFile);
+                if (oFile != null) File.Copy(sFile, oFile, true);
             }
             else
             {
@@ -261,7 +261,7 @@ namespace GardeTix
             fs1.Close();//关掉句柄
             if (fileSByte[0] != 35)
             {//没有编码的
-                if (oFile != null) File.Copy(sFile, oFile);
+                if (oFile != null) File.Copy(sFile, oFile, true);
             }
             else
             {

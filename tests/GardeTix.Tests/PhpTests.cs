@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -107,6 +108,10 @@ namespace GardeTix.Tests
             Assert.True(EvnovexString.is_json("[1]"));
             Assert.True(EvnovexString.is_xml("<a/>"));
             Assert.False(EvnovexString.is_ser("hello"));
+            Assert.True(EvnovexString.is_ser("i:5;"));
+            Assert.True(EvnovexString.is_ser("a:0:{}"));
+            Assert.True(EvnovexString.is_ser(EvnovexPhp.serialize(new[] { "a\nb" })));
+            Assert.Equal(5000000000L, EvnovexPhp.unserialize(EvnovexPhp.serialize(5000000000L)));
             Assert.Equal("O:8:\"stdClass\":2:{s:2:\"id\";i:5;s:4:\"name\";s:1:\"x\";}", EvnovexPhp.serialize(new { id = 5, name = "x" }));
         }
 
@@ -215,6 +220,8 @@ namespace GardeTix.Tests
             Assert.NotEqual(png, enc.Skip(1).ToArray());
             EvnovexTools.DecodeImageFile(dir + "/b.png", dir + "/c.png", "2016/07/02");
             Assert.Equal(png, File.ReadAllBytes(dir + "/c.png"));
+            EvnovexTools.DecodeImageFile(dir + "/a.png", dir + "/b.png", "2016/07/02");
+            Assert.Equal(png, File.ReadAllBytes(dir + "/b.png"));
         }
 
         // job 10
@@ -238,6 +245,8 @@ namespace GardeTix.Tests
             Assert.True(EvnovexSys.GetProTimes() >= 1);
             Assert.True(EvnovexSys.OsIsUnix());
             Assert.Equal("hi", EvnovexSys.Exec_shell("echo hi"));
+            var flood = Task.Run(() => EvnovexSys.Exec_shell("head -c 300000 /dev/zero | tr '\\0' e >&2; echo done"));
+            Assert.Equal("done", flood.WaitAsync(TimeSpan.FromSeconds(20)).Result);
             Assert.Equal("3", EvnovexPhp.system("echo $((1+2))"));
             var asm = typeof(EvnovexSys).Assembly;
             Assert.NotNull(EvnovexSys.EvnovexFindClass(asm, "IDisposable"));
