@@ -70,7 +70,7 @@ namespace GardeTix
                 {
                     XmlElement mele = xnode.ParentNode as XmlElement;
                     XmlNodeList rlist = mele.GetElementsByTagName( findFildName );
-                    if ( rlist == null )
+                    if ( rlist.Count == 0 )
                         return "";
                     XmlNode idnode = rlist.Item( 0 );
                     return idnode.InnerText;
@@ -82,7 +82,7 @@ namespace GardeTix
         {
             XmlElement xEl = GetXPath("..thead.col");
             XmlNodeList xlist = xEl.GetElementsByTagName(fieldName);
-            if ( xlist == null )
+            if ( xlist.Count == 0 )
                 return "";
             XmlNode headNode = xlist.Item( 0 );
             foreach( XmlAttribute attr in headNode.Attributes )
@@ -109,8 +109,8 @@ namespace GardeTix
             foreach ( XmlNode node in xEl.ChildNodes )
             {
                 var fieldVal = node.LocalName;
-                var attr = node.Attributes.GetNamedItem( attrName );
-                var attrVal = attr.Value;
+                var attr = node.Attributes?.GetNamedItem( attrName );
+                var attrVal = attr?.Value ?? "";
                 kvs[ fieldVal ] = attrVal;
             }
             return kvs;

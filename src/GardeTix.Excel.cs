@@ -76,6 +76,8 @@ namespace GardeTix
                 return idx;
             }
             idx = SetPageNow( idx );
+            if ( idx < 0 )
+                return idx;
             Page.Name = name;
             return idx;
         }
@@ -153,12 +155,12 @@ namespace GardeTix
             if ( x > GetRowCount() )
             {
                 // 增加行
-                Page.InsertRow( GetRowCount() + 1, x );
+                Page.InsertRow( GetRowCount() + 1, x - GetRowCount() );
             }
             if ( y > GetColCount() )
             {
                 // 增加列
-                Page.InsertColumn( GetColCount() + 1, y );
+                Page.InsertColumn( GetColCount() + 1, y - GetColCount() );
             }
         }
 
@@ -322,8 +324,8 @@ namespace GardeTix
                         continue;
                     if ( str.Contains( "." ) )
                         Page.SetValue( r1, c1, decimal.Parse( str ) );
-                    else
-                        Page.SetValue( r1, c1, long.Parse( str ) );
+                    else if ( long.TryParse( str, out long lv ) )
+                        Page.SetValue( r1, c1, lv );
                 }
             }
         }
