@@ -880,8 +880,8 @@ namespace GardeTix
 					var k1 = it.Key;
 					var v1 = EvnovexE4x.ToXmlValue(it.Value);
 					// Only columns kept in fdSelArr are written; the values are escaped by
-					// ToXmlValue, as the notes and table names above are, while tag names are
-					// written as they are.
+					// ToXmlValue (the notes and table names above are escaped too), while tag
+					// names are written as they are.
 					if(fdSelArr.ContainsKey(k1)) cols = cols + "        <"+k1+">" + v1 + "</"+k1+">\n";
 				}
 				
