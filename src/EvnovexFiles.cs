@@ -433,7 +433,6 @@ namespace GardeTix
                                 }
                             }
                         }
-                        streamWriter.Close();
 
                     }//文件解压完毕
 
