@@ -47,7 +47,6 @@ namespace GardeTix {
                         // become the top-level properties; a leading <?xml ...?> declaration is
                         // not part of the root element.
                         var jstr = JsonConvert.SerializeXmlNode(doc.DocumentElement, Formatting.None, true);
-                        EvnovexPhp.print(jstr);
                         JData = JObject.Parse(jstr);
                     } else if (EvnovexString.is_ser(o_str)) {
                         object o = EvnovexPhp.unserialize(o_str);
@@ -148,6 +147,7 @@ namespace GardeTix {
                 // Missing containers along the path are created. Whether an array or an object is
                 // made depends on the next key: an int makes an array.
                 for (int i = 0; i < keys.Length - 1; i++) {
+                    if (!(keys[i] is int) && node is JArray) node = ArrayToObjectNode(node as JArray);
                     if (keys[i] is int && node is JArray) {
                         int ki = (int)(keys[i]);
                         int count = (node as JArray).Count;
@@ -192,9 +192,19 @@ namespace GardeTix {
                     }
                 } else {
                     string ks = ke.ToString();
+                    if (node is JArray) node = ArrayToObjectNode(node as JArray);
                     node[ks] = value;
                 }
             }
+        }
+
+        // A string key on an array turns that array into an object keyed "0", "1", ... in its
+        // place, as PHP keeps list items and the new key in one array.
+        private JObject ArrayToObjectNode(JArray jarr) {
+            JObject jobj = JArray2JObject(jarr);
+            if (jarr == JData) JData = jobj; else jarr.Replace(jobj);
+            Cursor = jobj;
+            return jobj;
         }
 
         public string ToPhp_Serialize(bool to_stdClass = true) {
