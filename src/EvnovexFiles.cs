@@ -1216,14 +1216,28 @@ namespace GardeTix
 
 		public IEnumerator<string> GetEnumerator()
 		{
-			string str;
-			// Output is read until the shell exits. Stopping the enumeration early leaves the
-			// process running, because nothing here waits on it or disposes it.
-			while ((str = process.StandardOutput.ReadLine()) != null)
+			string str = null;
+			// Output is read until the shell exits. Stopping the enumeration early ends the shell
+			// and its command; either way the process is waited on and released, so a second pass
+			// reads nothing.
+			if (process == null) yield break;
+			try
 			{
-				if ((string.IsNullOrWhiteSpace(Regex) == false) && EvnovexPhp.preg_match(Regex, str) == false)
-					continue;
-				yield return str;
+				while ((str = process.StandardOutput.ReadLine()) != null)
+				{
+					if ((string.IsNullOrWhiteSpace(Regex) == false) && EvnovexPhp.preg_match(Regex, str) == false)
+						continue;
+					yield return str;
+				}
+			}
+			finally
+			{
+				if (str != null) process.Kill(true);
+				process.WaitForExit();
+				process.StandardOutput.Close();
+				process.StandardInput.Close();
+				process.Dispose();
+				process = null;
 			}
 		}
 	}
