@@ -802,7 +802,7 @@ namespace GardeTix
         {
             byte[] rbss;
             //建立连接
-            TcpClient client = new TcpClient();//实例化tcpclient  
+            using TcpClient client = new TcpClient();//实例化tcpclient, 出错时也释放
             if (timeout > 0)
             {
                 // The timeout is given in seconds and converted to milliseconds; zero or less
@@ -811,7 +811,7 @@ namespace GardeTix
                 client.SendTimeout = timeout * 1000;
             }
             client.Connect(ip, port);
-            NetworkStream stream = client.GetStream();//取得流
+            using NetworkStream stream = client.GetStream();//取得流
             stream.Write(data, 0, data.Length);
             stream.Flush();
             // Reads the reply until the server closes the connection.
