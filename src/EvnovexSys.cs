@@ -286,8 +286,7 @@ namespace GardeTix
             for (int i = 0, len = str.Length; i < len; i++)
             {
                 char[] chars = str.ToCharArray(i, 1);
-                byte[] aa = Encoding.UTF8.GetBytes(chars);
-                hash += (hash << 5) + aa[0];
+                hash += (hash << 5) + chars[0];//js 的 charCodeAt, 即 UTF-16 码元
             }
             hash = hash & 0x7fffffff;
             return hash;
