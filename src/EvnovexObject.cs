@@ -147,7 +147,6 @@ namespace GardeTix {
                 // Missing containers along the path are created. Whether an array or an object is
                 // made depends on the next key: an int makes an array.
                 for (int i = 0; i < keys.Length - 1; i++) {
-                    if (!(keys[i] is int) && node is JArray) node = ArrayToObjectNode(node as JArray);
                     if (keys[i] is int && node is JArray) {
                         int ki = (int)(keys[i]);
                         int count = (node as JArray).Count;
@@ -165,6 +164,7 @@ namespace GardeTix {
                         }
                     } else {
                         string ks = keys[i].ToString();
+                        if (node is JArray) node = ArrayToObjectNode(node as JArray);
                         // A scalar in the middle of a path is replaced by a container, and its
                         // value is lost.
                         if (!(node as JObject).ContainsKey(ks) || node[ks] is JValue) {
