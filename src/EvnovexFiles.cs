@@ -846,8 +846,7 @@ namespace GardeTix
 
 				// Each line is split on its own, so a quoted field that spans lines splits into
 				// broken rows.
-				var _list2 = EvnovexIo.Csv2List(csvStr, Part, Quote);
-				yield return _list2;
+				yield return EvnovexIo.Csv2List(csvStr, Part, Quote);
 			}
 		}
 

@@ -25,9 +25,9 @@ namespace GardeTix
                 var cfile = CsvToKV(dictionary.ToString(), ',');
                 From(cfile);
             }
-            else if (dictionary is Dictionary<string, string> hst8)
+            else if (dictionary is Dictionary<string, string> pairs)
             {
-                From(hst8);
+                From(pairs);
             }
         }
         /// <summary>

@@ -552,8 +552,7 @@ namespace GardeTix
             {
                 // CodeBase is a URI; its local path is the file path, with a Windows drive letter
                 // and no scheme.
-                var xuhao = Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
-                return xuhao;
+                return Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
             }
             else
                 return "";
@@ -828,8 +827,7 @@ namespace GardeTix
                 {
                     var nam = field.Name;
                     var val1 = field.GetValue(data);
-                    var iIEnumerable1 = val1 as IEnumerable;
-                    if (iIEnumerable1 == null && val1 != null)
+                    if (!(val1 is IEnumerable) && val1 != null)
                     {
                         // Field values are stringified only when not numeric, so numbers still
                         // serialize as i or d. Properties are handled the same way.
@@ -846,8 +844,7 @@ namespace GardeTix
                 {
                     var nam = field.Name;
                     var val1 = field.GetValue(data);
-                    var iIEnumerable1 = val1 as IEnumerable;
-                    if (iIEnumerable1 == null && val1 != null)
+                    if (!(val1 is IEnumerable) && val1 != null)
                     {
                         val = val1.ToString();
                         if (!is_numeric(val))
@@ -985,7 +982,7 @@ namespace GardeTix
                 {
                     // 'a':
                     
-                    bool chr8n = _tolist;
+                    bool isList = _tolist;
                     
                     // Example: "a:2:{…}" with the count 2 read between C+2 and the next ':'.
                     j = C + 2;
@@ -1018,17 +1015,17 @@ namespace GardeTix
                         var value1 = unserialize_sub(data);
                         dict.Add(key1, value1);
                         if (!is_int(key1))
-                            chr8n = false ;
+                            isList = false ;
                         // The result becomes an object[] only if every key equals its position
                         // (0, 1, 2, ...); otherwise, as after a gap in the keys, it is a Dictionary
                         // keyed by string.
                         if (key1 != i.ToString())
                             {
-                                chr8n = false;
+                                isList = false;
                             }
                     }
 
-                    if (chr8n)
+                    if (isList)
                     {
                         kvs.Push(lis);
 
@@ -1058,7 +1055,7 @@ namespace GardeTix
                 case 'O':
                 {
                     // a级转义
-                    var chr8n = true;
+                    var isList = true;
                     // 15 characters skips `O:8:"stdClass":`, so only an 8-character class name
                     // lines up with the count.
                     j = C + 15;
@@ -1091,14 +1088,14 @@ namespace GardeTix
                         var value1 = unserialize_sub(data);
                         dict.Add(key1, value1);
                         if (!is_int(key1))
-                            chr8n = false;
+                            isList = false;
                         if (key1 != i.ToString())
                             {
-                                chr8n = false;
+                                isList = false;
                             }
                     }
 
-                    if (chr8n)
+                    if (isList)
                     {
                         kvs.Push(lis);
 
