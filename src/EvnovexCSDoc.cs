@@ -471,8 +471,8 @@ img {
         /// Passing no path leaves CsFiles null, so GetFile and the page builders must not be used
         /// on such an instance.
         /// </summary>
-        public EvnovexCSDoc(string path = null, string title = "") {  //(object)path==null 为不传参
-            if ((object)path == null) return;
+        public EvnovexCSDoc(string path = null, string title = "") {  //path==null 为不传参
+            if (path == null) return;
             Title = title;
             CsFiles = new EvnovexKvs(null);
             string[] files = EvnovexFiles.Find(path, "*.cs", false, true, true);
@@ -657,8 +657,8 @@ img {
             string html = "";
             var pipeline = new Markdig.MarkdownPipelineBuilder().UseAdvancedExtensions().Build();
             string result = Markdig.Markdown.ToHtml(mdTxt, pipeline);
-            if ((object)title == null) return result;
-            else if ((object)css_url != null) {
+            if (title == null) return result;
+            else if (css_url != null) {
                 html = @"<!DOCTYPE html><html><head><title>" + title + @"</title><meta http-equiv=""Content-Type"" content=""text/html; charset=utf-8"" /><link rel=""stylesheet"" type=""text/css"" href=""" + css_url + @""" /></head><body>
 " + result + @"
 </body></html>";

@@ -358,7 +358,7 @@ namespace GardeTix
             else
             {
                 DateTime time = new DateTime(1970, 1, 1);//获得javaScript起算时间。
-                long l = (utm + 28800) * 10000000 + time.Ticks;
+                long l = (utm + 28800) * TimeSpan.TicksPerSecond + time.Ticks;
                 ds = new DateTime(l);//返回javaScript时间。
             }
 
@@ -393,7 +393,7 @@ namespace GardeTix
             }
 
             DateTime time = new DateTime(1970, 1, 1); //获得javaScript起算时间。
-            return (ds.Ticks - time.Ticks) / 10000000 - 28800; //返回javaScript时间。
+            return (ds.Ticks - time.Ticks) / TimeSpan.TicksPerSecond - 28800; //返回javaScript时间。
         }
 
         public static string system(string cmd)

@@ -336,7 +336,7 @@ namespace GardeTix
                 {
                     WebRequest req = WebRequest.Create(Ip);
                     using (HttpWebResponse res = (HttpWebResponse)req.GetResponse())
-                        if (Convert.ToInt32(res.StatusCode) == 200) return true;//存在返回
+                        if (res.StatusCode == HttpStatusCode.OK) return true;//存在返回
                     Uri uri = new Uri(Ip);
                     Ip = uri.Host;
                 }

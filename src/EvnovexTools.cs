@@ -236,8 +236,7 @@ namespace GardeTix
                 if (File.Exists(oFile)) File.Delete(oFile);
                 fs1 = File.Open(oFile, FileMode.Create, FileAccess.Write);
                 //-------
-                char sharp1 = (char)35;
-                fs1.WriteByte((byte)sharp1);//首字节写入#符号，标识文件已加密
+                fs1.WriteByte(35);//首字节写入#符号，标识文件已加密
 
                 byte[] bytes1 = EvnovexIo.SubBytes(fileSByte, 0, 9);  //取出前9个字符
                 byte[] bytes2 = EvnovexPhp.CoreCrypt(bytes1, Encoding.UTF8.GetBytes(pass));   //对小块的取出的进行加密

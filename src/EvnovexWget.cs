@@ -265,7 +265,7 @@ namespace GardeTix {
                 //取出状态码
                 string status_msg = response.StatusCode.ToString();
                 int status_code = (int)response.StatusCode;
-                if (status_code != 200) {
+                if (response.StatusCode != HttpStatusCode.OK) {
                     ToErr("服务器返回出错! 状态码: " + status_code.ToString() + ", " + status_msg, true);
                 }
 
@@ -376,7 +376,7 @@ namespace GardeTix {
                 //取出状态码
                 string status_msg = response.StatusCode.ToString();
                 int status_code = (int)response.StatusCode;
-                if (status_code != 200) {
+                if (response.StatusCode != HttpStatusCode.OK) {
                     ToErr("服务器返回出错! 状态码: " + status_code.ToString() + ", " + status_msg, true);
                 }
 
@@ -446,7 +446,7 @@ namespace GardeTix {
                     string status_msg = response.StatusCode.ToString();
                     int status_code = (int)response.StatusCode;
 
-                    if (status_code != 200) {
+                    if (response.StatusCode != HttpStatusCode.OK) {
                         ToErr("服务器返回出错! 状态码: " + status_code.ToString() + ", " + status_msg, true);
                     }
 
@@ -583,7 +583,7 @@ namespace GardeTix {
                 //取出状态码
                 string status_msg = response.StatusCode.ToString();
                 int status_code = (int)response.StatusCode;
-                if (status_code != 200) {
+                if (response.StatusCode != HttpStatusCode.OK) {
                     ToErr("服务器返回出错! 状态码: " + status_code.ToString() + ", " + status_msg, true);
                 }
 

@@ -348,7 +348,7 @@ namespace GardeTix
                     if ( cc == null )
                         continue;
                     // 如果是时间
-                    if ( cc.GetType() != Type.GetType( "System.DateTime" ) )
+                    if ( cc.GetType() != typeof( DateTime ) )
                         continue;
                     Page.SetValue( r1, c1, ( ( DateTime )cc ).ToString( "yyyy-MM-dd" ) );
                 }
