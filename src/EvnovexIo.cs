@@ -611,7 +611,7 @@ namespace GardeTix
             // Unseekable streams, such as network streams, are read from their current position to
             // the end.
             if (stream.CanSeek) stream.Seek(0, SeekOrigin.Begin);//将流的位置重设为起始位置。
-            var bs = new byte[1024];
+            byte[] bs;
             using (MemoryStream buffer = new MemoryStream())
             {
                 int chunkSize = 512;
@@ -623,7 +623,6 @@ namespace GardeTix
                 {
                     buffer.Write(bytes, 0, r);
                 }
-                bs = new byte[buffer.Length];
                 bs = buffer.ToArray();
 
             }

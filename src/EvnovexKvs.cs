@@ -296,8 +296,7 @@ namespace GardeTix
                 // key is removed.
                 result.Add(pair.Key, pair.Value);
             }
-            var rs = result;
-            return rs;
+            return result;
         }
 
         /// <summary>

@@ -857,15 +857,10 @@ namespace GardeTix
                 len = 0;
                 foreach (KeyValuePair<string, object> o in obs)
                 {
-                    {
-                        string name = o.Key;
-                        var va = o.Value;
+                    kvs.Push(serialize(o.Key));
+                    kvs.Push(serialize(o.Value));
 
-                        kvs.Push(serialize(name));
-                        kvs.Push(serialize(va));
-
-                        len++;
-                    }
+                    len++;
                 }
 
                 val = "";
@@ -912,9 +907,9 @@ namespace GardeTix
         {
             object rst = null;
             object val = null;
-            Stack kvs = new Stack();
 
             int j = 0;
+            int end = 0;
             switch (data[C])
             {
                 case 'N':
@@ -927,30 +922,26 @@ namespace GardeTix
                     C += 4;
                     break;
                 case 'i':
-                    kvs.Push(data.IndexOf(";", C));
+                    end = data.IndexOf(";", C);
                     j = C + 2;
-                    C = (int)kvs.Peek() + 1;
+                    C = end + 1;
                     // serialize 对 long 也写 i:, 超出 Int32 的整数取 Int64
-                    long ival = Int64.Parse(data.Substring(j, (int)kvs.Peek() - j));
+                    long ival = Int64.Parse(data.Substring(j, end - j));
                     val = (ival >= Int32.MinValue && ival <= Int32.MaxValue) ? (object)(int)ival : ival;
                     break;
                 case 'd':
-                    kvs.Push(data.IndexOf(";", C));
+                    end = data.IndexOf(";", C);
                     j = C + 2;
-                    C = (int)kvs.Peek() + 1;
-                    val = decimal.Parse(data.Substring(j, (int)kvs.Peek() - j));
+                    C = end + 1;
+                    val = decimal.Parse(data.Substring(j, end - j));
                     break;
                 case 's':
                 {
                     // "s:
                     int idx1 = data.IndexOf(":", C + 2);
-                    kvs.Push(idx1);
-                    kvs.Push(idx1 + 2);
                     j = C + 2;
-                    kvs.Push(0);
                     // The declared length is in UTF-8 bytes, while substr counts characters.
                     int len = Int32.Parse(substr(data, j, idx1 - j));
-                    kvs.Push(len);
                     if (idx1 == 0)
                     {
                         val = "";
@@ -987,30 +978,25 @@ namespace GardeTix
                     // Example: "a:2:{…}" with the count 2 read between C+2 and the next ':'.
                     j = C + 2;
                     int idx1 = data.IndexOf(":", j);
-                    kvs.Push(idx1);
                     int len = Int32.Parse(substr(data, j, idx1 - j));
-                    kvs.Push(len);
                     C = idx1 + 2;
                     var lis = new List<object>();
                     var dict = new Dictionary<string, object>();
                     for (int i = 0; i < len; i++)
                     {
-                        string key1 = "";
+                        rst = unserialize_sub(data);
+
+                        // 'a' 级数据无key部分，当不返回(0)
+                        if (rst == null)
                         {
-                            rst = unserialize_sub(data);
-
-                            // 'a' 级数据无key部分，当不返回(0)
-                            if (rst == null)
+                            if (substr(data, C, 1) == "}")
                             {
-                                if (substr(data, C, 1) == "}")
-                                {
-                                    C++;
-                                    rst = unserialize_sub(data);
-                                }
+                                C++;
+                                rst = unserialize_sub(data);
                             }
-
-                            key1 = rst.ToString();
                         }
+
+                        string key1 = rst.ToString();
 
                         var value1 = unserialize_sub(data);
                         dict.Add(key1, value1);
@@ -1027,8 +1013,6 @@ namespace GardeTix
 
                     if (isList)
                     {
-                        kvs.Push(lis);
-
                         for (j = 0; j < dict.Count; j++)
                         {
                             var len1 = lis.Count;
@@ -1060,30 +1044,25 @@ namespace GardeTix
                     // lines up with the count.
                     j = C + 15;
                     int idx1 = data.IndexOf(":", j);
-                    kvs.Push(idx1);
                     int len = Int32.Parse(substr(data, j, idx1 - j));
-                    kvs.Push(len);
                     C = idx1 + 2;
                     var lis = new List<object>();
                     var dict = new Dictionary<string, object>();
                     for (int i = 0; i < len; i++)
                     {
-                        string key1 = "";
+                        rst = unserialize_sub(data);
+
+                        // 'a' 级数据无key部分，当不返回(0)
+                        if (rst == null)
                         {
-                            rst = unserialize_sub(data);
-
-                            // 'a' 级数据无key部分，当不返回(0)
-                            if (rst == null)
+                            if (substr(data, C, 1) == "}")
                             {
-                                if (substr(data, C, 1) == "}")
-                                {
-                                    C++;
-                                    rst = unserialize_sub(data);
-                                }
+                                C++;
+                                rst = unserialize_sub(data);
                             }
-
-                            key1 = rst.ToString();
                         }
+
+                        string key1 = rst.ToString();
 
                         var value1 = unserialize_sub(data);
                         dict.Add(key1, value1);
@@ -1097,8 +1076,6 @@ namespace GardeTix
 
                     if (isList)
                     {
-                        kvs.Push(lis);
-
                         for (j = 0; j < dict.Count; j++)
                         {
                             var len1 = lis.Count;

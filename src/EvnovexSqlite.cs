@@ -232,9 +232,6 @@ namespace GardeTix
 						// before each query so the count is not carried over from an earlier one.
 						if(this.NowColsCount==0) {
 							this.NowColsCount = reader.FieldCount;
-							for(int i=0;i<this.NowColsCount;i++) {
-								string k = reader.GetName(i);
-							}
 						}                  
 						IsReturn = cb(reader);
 						
@@ -625,7 +622,6 @@ namespace GardeTix
 				rtype = +1; // 插入
 			}
 			
-			string sql2= "";
 			string col_list = "";
 			string val_list = "";
 			string comma = "";

@@ -98,7 +98,6 @@ namespace GardeTix
                 var colArr = new string[ cols ];
                 for ( int c1 = 1; c1 <= cols; c1++ )
                 {
-                    int r = r1 - 1;
                     int c = c1 - 1;
                     var cc = Page.GetValue( r1, c1  );
                     if ( cc == null )
@@ -288,7 +287,6 @@ namespace GardeTix
             int cols = GetColCount();
             for ( int r1 = 1; r1 <= rows; r1++ )
             {
-                var colArr = new string[ cols ];
                 for ( int c1 = 1; c1 <= cols; c1++ )
                 {
                     // 只设置第k列--文本
@@ -310,7 +308,6 @@ namespace GardeTix
             int cols = GetColCount();
             for ( int r1 = 1; r1 <= rows; r1++ )
             {
-                var colArr = new string[ cols ];
                 for ( int c1 = 1; c1 <= cols; c1++ )
                 {
                     // 只设置第k列
@@ -338,7 +335,6 @@ namespace GardeTix
             int cols = GetColCount();
             for ( int r1 = 1; r1 <= rows; r1++ )
             {
-                var colArr = new string[ cols ];
                 for ( int c1 = 1; c1 <= cols; c1++ )
                 {
                     // 只设置第k列
@@ -433,7 +429,6 @@ namespace GardeTix
                 var colArr = new object[ cols ];
                 for ( int j = 1; j <= cols; j++ )
                 {
-                    int r = i - 1;
                     int c = j - 1;
                     var item = ObjEx.Page.GetValue( i, j );
                     colArr[c] = item;

@@ -88,8 +88,7 @@ namespace GardeTix
                 // 把 Bitmap 保存到内存流.
                 Bitmap.Save( stream, Bitmap.RawFormat );
                 // 将内存流转换为字节数组返回.
-                byte[] Bytes = new byte[ stream.Length ];
-                Bytes = stream.ToArray();
+                byte[] Bytes = stream.ToArray();
                 // 返回 Bitmap 数据
                 return Bytes;
 
