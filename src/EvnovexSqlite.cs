@@ -909,7 +909,7 @@ namespace GardeTix
 			List<string> tabArr = new List<string>();
 			List<string> fdArr = new List<string>();
 			// The greedy first pattern takes the table list from the last "from"; the lazy pattern
-			// at 838 re-reads the field list unless it holds a subquery with an alias.
+			// below re-reads the field list unless it holds a subquery with an alias.
 			string[]? match = EvnovexPhp.arr_match(@"/select\s+(.+)\s+from\s+(.+?)\s*(?:\b(?:where|limit|order|group)\b|$)/is", sql);
 			if(match==null) return null;
 			string s = match[2].Trim();
