@@ -239,7 +239,7 @@ namespace GardeTix
                     }
                     arr = newhst;
                 }
-                if (!(arr as IDictionary == null))
+                if (arr is IDictionary)
                 {
                     #region
                     foreach (var dkey in (arr as IDictionary).Keys)

@@ -525,7 +525,7 @@ namespace GardeTix
         {
             return ((value is byte) || (value is short) || (value is int) || (value is long) ||
                 (value is sbyte) || (value is ushort) || (value is uint) || (value is ulong) ||
-                ((value is BigInteger)) || ((value is decimal)) || ((value is double)) || (value is float));
+                (value is BigInteger) || (value is decimal) || (value is double) || (value is float));
         }
 
 

@@ -779,8 +779,7 @@ namespace GardeTix {
         public static string url_fds_encode(string PostFields ,bool enBase64 = true) {
             string result = "";
             string separat = "";
-            var PostArray = new Dictionary<string, string>();
-            PostArray = EvnovexKvs.CsvToKV(PostFields.ToString(), '&');
+            var PostArray = EvnovexKvs.CsvToKV(PostFields.ToString(), '&');
 
             foreach (KeyValuePair<string, string> kv in PostArray) {
                 result = result + separat + kv.Key + "=" + url_encode(kv.Value,enBase64);

@@ -62,7 +62,6 @@ namespace GardeTix
             XmlNodeList xlist = xEl.GetElementsByTagName( sname );
             if (xlist == null)
                 return null;
-            List<XmlElement> xels = new List<XmlElement>();
             foreach( XmlNode xnode in xlist )
             {
                 string val = xnode.InnerText;
